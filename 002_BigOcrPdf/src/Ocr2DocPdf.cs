@@ -217,4 +217,22 @@ public static partial class Ocr2DocPdf
             return bounds;
         }
     }
+
+    /// <summary>Page sizes in points, one per read page: a PDF source gives each page's own size,
+    /// a JPEG its pixel size at the options' DPI (else the header's), as LayOver sizes them.</summary>
+    private static (double W, double H)[] PageSizes(string source, ReadDoc read, TextLayerOptions o)
+    {
+        switch (Ocr2Pdf.KindOf(source))
+        {
+            case Ocr2Pdf.SourceKind.Pdf:
+                return read.Pages.Select(rp => PdfRaster.PageSize(source, rp.Index)).Select(s => (s.Width, s.Height)).ToArray();
+            case Ocr2Pdf.SourceKind.Jpeg:
+                if (!Jpeg.TryReadHeader(File.ReadAllBytes(source), out var pxW, out var pxH, out var dpiX, out var dpiY))
+                    throw new InvalidOperationException("JPEG 의 크기를 못 읽었습니다: " + source);
+                double w = pxW * 72.0 / (o.ImageDpi > 0 ? o.ImageDpi : dpiX), h = pxH * 72.0 / (o.ImageDpi > 0 ? o.ImageDpi : dpiY);
+                return read.Pages.Select(_ => (w, h)).ToArray();
+            default:
+                throw new InvalidOperationException("원본이 PDF 도 JPEG 도 아니다: " + source);
+        }
+    }
 }

@@ -332,6 +332,35 @@ public static class Ocr2Pdf
         return total;
     }
 
+    /// <summary>The source page rendered for ink measurement: a PDF page as it is, a JPEG (one
+    /// page only) placed on a page of its own size first; null for any other page.</summary>
+    internal static PageRaster? RasterOfSource(string source, int index, TextLayerOptions o)
+    {
+        var kind = KindOf(source);
+        if (kind == SourceKind.Pdf) return PdfRaster.Render(source, index);
+        var jpeg = File.ReadAllBytes(source);
+        if (kind != SourceKind.Jpeg || index != 0 || !Jpeg.TryReadHeader(jpeg, out var pxW, out var pxH, out var dpiX, out var dpiY)) return null;
+        double w = pxW * 72.0 / (o.ImageDpi > 0 ? o.ImageDpi : dpiX), h = pxH * 72.0 / (o.ImageDpi > 0 ? o.ImageDpi : dpiY);
+        lock (PdfiumNative.Gate)
+        {
+            var doc = PdfiumNative.FPDF_CreateNewDocument();
+            if (doc == IntPtr.Zero) return null;
+            try
+            {
+                var page = PdfiumNative.FPDFPage_New(doc, 0, w, h);
+                if (page == IntPtr.Zero) return null;
+                try
+                {
+                    PlaceJpeg(doc, page, jpeg, w, h);
+                    PdfiumNative.FPDFPage_GenerateContent(page);
+                    return PdfRaster.RenderOpenPage(page, PdfRaster.DefaultDpi);
+                }
+                finally { PdfiumNative.FPDF_ClosePage(page); }
+            }
+            finally { PdfiumNative.FPDF_CloseDocument(doc); }
+        }
+    }
+
     /// <summary>JPEG 를 페이지에 깐다. 글자보다 먼저 넣어 글자가 그림에 덮이지 않게 한다.</summary>
     private static void PlaceJpeg(IntPtr doc, IntPtr page, byte[] jpeg, double pageW, double pageH)
     {

@@ -52,6 +52,30 @@ public static class Pdfium
     }
 
     /// <summary>
+    /// Finds the library (see <see cref="Find"/>), pins that path for the resolver and initializes
+    /// PDFium once. False, with the reason in <paramref name="note"/>, when no library is found
+    /// or it fails to load; the first path that loads stays for the rest of the run.
+    /// </summary>
+    public static bool EnsureLoaded(string? explicitPath, out string? note)
+    {
+        note = null;
+        if (_libraryInit) return true;
+        var found = Find(explicitPath);
+        if (found is null)
+        {
+            note = "pdfium.dll 을 찾지 못했습니다 (BIGOCR_PDFIUM 또는 실행 파일 폴더)";
+            return false;
+        }
+        _path ??= Path.GetFullPath(found);
+        try { Prepare(); return true; }
+        catch (Exception e) when (e is DllNotFoundException or BadImageFormatException or EntryPointNotFoundException)
+        {
+            note = "pdfium 을 불러오지 못했습니다: " + _path + " — " + e.Message;
+            return false;
+        }
+    }
+
+    /// <summary>
     /// This lock is separate from `PdfiumNative.Gate` and guards only the one-time
     /// `FPDF_InitLibrary` call.
     /// </summary>

@@ -80,7 +80,7 @@ public static class Ocr2Html
                 // skipping them keeps the row width right. A cell at column 0 with ColSpan 2
                 // covers column 1, so that row gets one td with colspan="2".
                 if (slot == TableModel.Slot.Covered) continue;
-                if (slot == TableModel.Slot.Empty)
+                if (slot == TableModel.Slot.Hole)
                 {
                     sb.Append("<td").Append(CellStyle)
                       .Append("></td>");
