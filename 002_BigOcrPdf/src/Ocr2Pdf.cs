@@ -334,7 +334,7 @@ public static class Ocr2Pdf
 
     /// <summary>The source page rendered for ink measurement: a PDF page as it is, a JPEG (one
     /// page only) placed on a page of its own size first; null for any other page.</summary>
-    internal static PageRaster? RasterOfSource(string source, int index, TextLayerOptions o)
+    public static PageRaster? RasterOfSource(string source, int index, TextLayerOptions o)
     {
         var kind = KindOf(source);
         if (kind == SourceKind.Pdf) return PdfRaster.Render(source, index);

@@ -271,7 +271,7 @@ public static class BigOcrEngine
         temp = null;
         // Only Raster sources are re-encoded. Other sources go to the writer as they are, with
         // temp left null.
-        if (Ocr2Pdf.KindOf(q.SourcePath) != Ocr2Pdf.SourceKind.Raster)
+        if (Ocr2Pdf.KindOf(q.SourcePath) != Ocr2Pdf.SourceKind.Unsupported)
             return q.SourcePath;
 
         var path = Path.Combine(Path.GetTempPath(), "bigocr-carrier-" + Guid.NewGuid().ToString("N") + ".jpg");
@@ -298,7 +298,7 @@ public static class BigOcrEngine
         Table.Png.Ink ink;
         // Pixel-loading failures in the raster branch only add a note. In the pdfium branch,
         // exceptions from rendering are not caught here.
-        if (Ocr2Pdf.KindOf(q.SourcePath) == Ocr2Pdf.SourceKind.Raster)
+        if (Ocr2Pdf.KindOf(q.SourcePath) == Ocr2Pdf.SourceKind.Unsupported)
         {
             try
             {

@@ -115,8 +115,8 @@ public static class PageLoop
         if (options.Rotate != 0)
             notes.Add($"회전 {options.Rotate}° 로 판독합니다 — 상자는 «회전된 쪽» 기준입니다. ⛔얹기는 원본 쪽에 하므로 검색 가능 PDF 의 글자 자리는 이때 어긋납니다.");
 
-        // missingLine lives across pages and is passed by ref, so each outcome stores its value as
-        // left after that page's check.
+        // missingLine is set by each page's check, so each outcome stores its value as left after
+        // that page's check.
         ReadDoc? first = null;
         string? missingLine = null;
 
@@ -130,7 +130,7 @@ public static class PageLoop
             using var frame = src.OpenForRead(i, options.ReadDpi, options.Rotate, options.WorkDir);
             var imagePath = frame.ImagePath;
 
-            if (src.Kind == SourceKind.Image)
+            if (src.Kind == OriginalKind.Pdf)
                 log?.Report($"[{i + 1}/{src.PageCount}] {options.ReadDpi.ToString("F0", CultureInfo.InvariantCulture)}dpi 로 구웠습니다 → {Path.GetFileName(imagePath)}");
 
             // Output names count from 1 in three digits; for example, i = 11 writes page-012.json,
@@ -178,7 +178,7 @@ public static class PageLoop
             // TXT counts as empty text for the line check.
             var page = bin.Pages[0];
             var plain = File.Exists(plainOut) ? File.ReadAllText(plainOut) : "";
-            var linesAppear = Ocr2Txt.EveryLineAppearsIn(bin, plain, ref missingLine);
+            var linesAppear = Ocr2Txt.EveryLineAppearsIn(bin, plain, out missingLine);
 
             // 표 검출: 판독·글자 재료는 그대로고 격자만 붙인다. 격자를 못 찾으면 아무 것도 짓지 않고,
             // 검출기가 넘어져도 ⛔판독·글자층·쉬운 TXT 는 그대로 낸다.

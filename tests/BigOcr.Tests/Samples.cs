@@ -42,3 +42,34 @@ public static class Samples
         return d;
     }
 }
+
+/// <summary>Pictures of printed words for the recognizer, drawn by the test.</summary>
+public static class Printed
+{
+    public static readonly string[] Words = { "대한민국", "Hello", "사과", "Apple" };
+
+    /// <summary>Two lines of large black words on white, ruled into a table of two rows when
+    /// asked, saved as PNG or JPEG at 150 dpi.</summary>
+    public static string Image(string dir, string name, System.Drawing.Imaging.ImageFormat format, bool ruled = false)
+    {
+        using var bmp = new System.Drawing.Bitmap(1400, 420);
+        bmp.SetResolution(150, 150);
+        using (var g = System.Drawing.Graphics.FromImage(bmp))
+        using (var font = new System.Drawing.Font("NanumGothic", 56, System.Drawing.GraphicsUnit.Pixel))
+        {
+            g.Clear(System.Drawing.Color.White);
+            g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAlias;
+            g.DrawString(Words[0] + " " + Words[1], font, System.Drawing.Brushes.Black, 80, 80);
+            g.DrawString(Words[2] + " " + Words[3], font, System.Drawing.Brushes.Black, 80, 240);
+            if (ruled)
+            {
+                using var pen = new System.Drawing.Pen(System.Drawing.Color.Black, 4);
+                foreach (var y in new[] { 40, 200, 360 }) g.DrawLine(pen, 40, y, 1360, y);
+                foreach (var x in new[] { 40, 1360 }) g.DrawLine(pen, x, 40, x, 360);
+            }
+        }
+        var path = Path.Combine(dir, name);
+        bmp.Save(path, format);
+        return path;
+    }
+}
