@@ -128,6 +128,8 @@ internal static class Program
                 ErrorMessage = "이 변환(문서·표·발표·도면)은 BigFind · BigHard 안에서만 쓸 수 있습니다",
                 CountsTowardRetire = false };
 
+        if (IsLicensedConverter(converter)) LicenseLoader.EnsureLoaded();
+
         if (converter == null)
             return ServerJobResult.Fail("NOT_IMPLEMENTED", $"converter for fmt={job.Fmt} ext={job.InputExtLower} not yet implemented (M3 pending)");
 

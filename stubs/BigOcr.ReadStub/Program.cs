@@ -63,44 +63,65 @@ if (rotate != 0)
     }
 }
 
-string tsv;
-try
+// Runs tesseract in one page-segmentation mode; null with the exit status set when it fails.
+string? Tesseract(string psm, out int failure)
 {
-    var psi = new ProcessStartInfo("tesseract") { RedirectStandardOutput = true, RedirectStandardError = true };
-    foreach (var a in new[] { readPath, "stdout", "-l", "kor+eng", "--psm", "3", "tsv" }) psi.ArgumentList.Add(a);
-    using var p = Process.Start(psi)!;
-    var err = p.StandardError.ReadToEndAsync();
-    tsv = p.StandardOutput.ReadToEnd();
-    p.WaitForExit();
-    if (p.ExitCode != 0)
+    failure = 0;
+    try
     {
+        var psi = new ProcessStartInfo("tesseract") { RedirectStandardOutput = true, RedirectStandardError = true };
+        foreach (var a in new[] { readPath, "stdout", "-l", "kor+eng", "--psm", psm, "tsv" }) psi.ArgumentList.Add(a);
+        using var p = Process.Start(psi)!;
+        var err = p.StandardError.ReadToEndAsync();
+        var output = p.StandardOutput.ReadToEnd();
+        p.WaitForExit();
+        if (p.ExitCode == 0) return output;
         Console.Error.WriteLine("bigocr-read: tesseract could not read the image: " + err.Result.Trim());
-        return BadImage;
+        failure = BadImage;
     }
-}
-catch (System.ComponentModel.Win32Exception e)
-{
-    Console.Error.WriteLine("bigocr-read: tesseract is not installed: " + e.Message);
-    return LoadFail;
-}
-finally
-{
-    if (turned is not null) File.Delete(turned);
+    catch (System.ComponentModel.Win32Exception e)
+    {
+        Console.Error.WriteLine("bigocr-read: tesseract is not installed: " + e.Message);
+        failure = LoadFail;
+    }
+    return null;
 }
 
 // TSV columns: level page block par line word left top width height conf text.
 double pageW = 0, pageH = 0;
 var lines = new List<(string Key, List<(double X, double Y, double W, double H, double Conf, string Text)> Words)>();
-foreach (var row in tsv.Split('\n').Skip(1))
+void Parse(string tsv)
 {
-    var c = row.TrimEnd('\r').Split('\t');
-    if (c.Length < 12) continue;
-    double L = double.Parse(c[6], inv), T = double.Parse(c[7], inv), W = double.Parse(c[8], inv), H = double.Parse(c[9], inv);
-    if (c[0] == "1") { pageW = W; pageH = H; continue; }
-    if (c[0] != "5" || string.IsNullOrWhiteSpace(c[11]) || W <= 0 || H <= 0) continue;
-    var key = c[2] + "/" + c[3] + "/" + c[4];
-    if (lines.Count == 0 || lines[^1].Key != key) lines.Add((key, new()));
-    lines[^1].Words.Add((L, T, W, H, double.Parse(c[10], inv), c[11].Trim()));
+    foreach (var row in tsv.Split('\n').Skip(1))
+    {
+        var c = row.TrimEnd('\r').Split('\t');
+        if (c.Length < 12) continue;
+        double L = double.Parse(c[6], inv), T = double.Parse(c[7], inv), W = double.Parse(c[8], inv), H = double.Parse(c[9], inv);
+        if (c[0] == "1") { pageW = W; pageH = H; continue; }
+        if (c[0] != "5" || string.IsNullOrWhiteSpace(c[11]) || W <= 0 || H <= 0) continue;
+        var key = c[2] + "/" + c[3] + "/" + c[4];
+        if (lines.Count == 0 || lines[^1].Key != key) lines.Add((key, new()));
+        lines[^1].Words.Add((L, T, W, H, double.Parse(c[10], inv), c[11].Trim()));
+    }
+}
+
+try
+{
+    // The first read finds the page's layout; when it finds no line, the rescue reads the page
+    // again as one block of text (--psm 6), unless --no-rescue turns that off.
+    var tsv = Tesseract("3", out var failure);
+    if (tsv is null) return failure;
+    Parse(tsv);
+    if (lines.Count == 0 && !noRescue)
+    {
+        tsv = Tesseract("6", out failure);
+        if (tsv is null) return failure;
+        Parse(tsv);
+    }
+}
+finally
+{
+    if (turned is not null) File.Delete(turned);
 }
 if (pageW <= 0 || pageH <= 0) { Console.Error.WriteLine("bigocr-read: tesseract gave no page size"); return BadImage; }
 

@@ -14,7 +14,7 @@ public sealed class McpHarness : IAsyncDisposable
     public static string Resolver => Path.Combine(Root, "stubs", "bfresolve", "bin", Config, "net10.0", "bfresolve");
 
     public string Docs { get; } = Samples.TempDir();
-    public string Db => Path.Combine(Docs, "..", Path.GetFileName(Docs) + ".db");
+    public string Db => Path.Combine(Docs + ".index", "index.db");
     public string V1 => Path.Combine(Docs, "견적서_v1.txt");
     public string V2 => Path.Combine(Docs, "견적서_v2.txt");
     public string Pdf => Path.Combine(Docs, "보고서.pdf");

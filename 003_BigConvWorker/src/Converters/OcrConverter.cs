@@ -78,10 +78,10 @@ internal sealed class OcrConverter : IConverter
     /// </summary>
     private static bool TryKind(WorkerFmt fmt, out OcrJobKind kind) => (kind = fmt switch
     {
-        WorkerFmt.OcrTxt    => TxtOnly,
-        WorkerFmt.OcrPdf    => PdfOnly,
-        WorkerFmt.OcrDocPdf => DocxAndPdf,
-        WorkerFmt.OcrHtml   => HtmlOnly,
+        WorkerFmt.OcrTxt    => Txt,
+        WorkerFmt.OcrPdf    => SearchablePdf,
+        WorkerFmt.OcrDocPdf => DocPdf,
+        WorkerFmt.OcrHtml   => Html,
         _                   => default,
     }) != default;
 

@@ -78,7 +78,7 @@ internal sealed class PresentationConverter : IConverter
             int resolution = args.Resolution > 0 ? args.Resolution : 1024;
             // A limit of 0 or less disables the timeout, because no ProgressChanged handler is
             // attached below.
-            int timeoutSec = BigConv.OcrEngine.ConverterConstants.ConversionTimeoutSeconds;
+            int timeoutSec = ConverterConstants.ConversionTimeoutSeconds;
 
             if (extension == ".pdf")
             {

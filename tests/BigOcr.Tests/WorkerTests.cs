@@ -1,0 +1,122 @@
+using System.Diagnostics;
+using System.Drawing.Imaging;
+using System.Text;
+using System.Text.Json;
+using Xunit;
+
+namespace BigOcr.Tests;
+
+/// <summary>Small PDFs written by hand: Helvetica text lines per page and top-level bookmarks.</summary>
+public static class HandPdf
+{
+    public static string Write(string path, string[][] pages, (string Title, int Page)[] bookmarks)
+    {
+        var objs = new List<string>();
+        int n = pages.Length, first = 4, outlines = first + 2 * n;
+        var kids = string.Join(" ", Enumerable.Range(0, n).Select(i => $"{first + 2 * i} 0 R"));
+        objs.Add($"<< /Type /Catalog /Pages 2 0 R /Outlines {outlines} 0 R >>");
+        objs.Add($"<< /Type /Pages /Kids [{kids}] /Count {n} >>");
+        objs.Add("<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica >>");
+        for (int i = 0; i < n; i++)
+        {
+            var text = new StringBuilder("BT /F1 24 Tf ");
+            for (int l = 0; l < pages[i].Length; l++) text.Append($"1 0 0 1 72 {720 - 40 * l} Tm ({pages[i][l]}) Tj ");
+            text.Append("ET");
+            objs.Add($"<< /Type /Page /Parent 2 0 R /MediaBox [0 0 612 792] /Resources << /Font << /F1 3 0 R >> >> /Contents {first + 2 * i + 1} 0 R >>");
+            objs.Add($"<< /Length {text.Length} >>\nstream\n{text}\nendstream");
+        }
+        int m = bookmarks.Length, item = outlines + 1;
+        objs.Add($"<< /Type /Outlines /First {item} 0 R /Last {item + m - 1} 0 R /Count {m} >>");
+        for (int b = 0; b < m; b++)
+        {
+            var links = (b > 0 ? $" /Prev {item + b - 1} 0 R" : "") + (b < m - 1 ? $" /Next {item + b + 1} 0 R" : "");
+            objs.Add($"<< /Title ({bookmarks[b].Title}) /Parent {outlines} 0 R{links} /Dest [{first + 2 * bookmarks[b].Page} 0 R /Fit] >>");
+        }
+        var pdf = new StringBuilder("%PDF-1.4\n");
+        var offsets = new List<int>();
+        for (int i = 0; i < objs.Count; i++)
+        {
+            offsets.Add(pdf.Length);
+            pdf.Append($"{i + 1} 0 obj\n{objs[i]}\nendobj\n");
+        }
+        int xref = pdf.Length;
+        pdf.Append($"xref\n0 {objs.Count + 1}\n0000000000 65535 f \n");
+        foreach (var o in offsets) pdf.Append($"{o:D10} 00000 n \n");
+        pdf.Append($"trailer\n<< /Size {objs.Count + 1} /Root 1 0 R >>\nstartxref\n{xref}\n%%EOF\n");
+        File.WriteAllText(path, pdf.ToString(), Encoding.ASCII);
+        return path;
+    }
+
+    public static string TwoPages(string dir) => Write(Path.Combine(dir, "doc.pdf"),
+        [["Hello first page", "Alpha line"], ["Second page here", "Banana split"]],
+        [("Intro", 0), ("Fruit", 1)]);
+}
+
+/// <summary>The built worker (003) started with --server, spoken to one JSON line at a time.</summary>
+public sealed class WorkerProcess : IDisposable
+{
+    public static string Exe => Path.Combine(McpHarness.Root, "003_BigConvWorker", "bin", McpHarness.Config, "net10.0", "bigconv-worker");
+    private readonly Process _p;
+
+    public WorkerProcess()
+    {
+        var psi = new ProcessStartInfo(Exe, "--server")
+            { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, StandardOutputEncoding = Encoding.UTF8 };
+        psi.Environment["BIGOCR_TTF"] = Samples.Ttf;
+        psi.Environment["BIGOCR_READ"] = Path.Combine(AppContext.BaseDirectory, "bigocr-read");
+        _p = Process.Start(psi)!;
+        _p.ErrorDataReceived += (_, _) => { };
+        _p.BeginErrorReadLine();
+        _p.StandardInput.AutoFlush = true;
+        Assert.Equal("ready", Next().GetProperty("type").GetString());
+    }
+
+    public JsonElement Next() => JsonDocument.Parse(_p.StandardOutput.ReadLine() ?? "{}").RootElement;
+
+    /// <summary>Sends one line and returns the first result or error line that comes back.</summary>
+    public JsonElement Send(string line)
+    {
+        _p.StandardInput.WriteLine(line);
+        while (true)
+        {
+            var e = Next();
+            if (e.GetProperty("type").GetString() is "result" or "error") return e;
+        }
+    }
+
+    public JsonElement Job(object job) => Send(JsonSerializer.Serialize(job));
+
+    public void Dispose()
+    {
+        _p.StandardInput.Close();
+        if (!_p.WaitForExit(10000)) _p.Kill();
+    }
+}
+
+public class WorkerTests
+{
+    private static void Ok(JsonElement r) => Assert.True(r.GetProperty("ok").GetBoolean(), r.ToString());
+    private static string Code(JsonElement r) => r.GetProperty("errorCode").GetString()!;
+
+    [Fact]
+    public void RefusesToRunWithoutServerFlag()
+    {
+        Assert.Equal(2, McpHarness.Run(WorkerProcess.Exe).Code);
+    }
+
+    [Fact]
+    public void ServesAJobAndAnswersALineThatIsNotAJob()
+    {
+        var dir = Samples.TempDir();
+        var pdf = HandPdf.TwoPages(dir);
+        using var w = new WorkerProcess();
+        var bad = w.Send("this is not a job");
+        Assert.Equal("BAD_JOB", Code(bad));
+        var png = Path.Combine(dir, "p1.png");
+        var r = w.Job(new { id = "1", inputPath = pdf, outputPath = png, fmt = "PageSeq", pageIndex = 0 });
+        Ok(r);
+        Assert.Equal("1", r.GetProperty("id").GetString());
+        Assert.Equal(2, r.GetProperty("pages").GetInt32());
+        Assert.Equal(0x89, File.ReadAllBytes(png)[0]);
+    }
+}
