@@ -98,6 +98,12 @@ public class WorkerTests
     private static void Ok(JsonElement r) => Assert.True(r.GetProperty("ok").GetBoolean(), r.ToString());
     private static string Code(JsonElement r) => r.GetProperty("errorCode").GetString()!;
 
+    public static string PdfText(string pdf, int page)
+    {
+        Assert.True(BigOcr.Pdf.Pdfium.EnsureLoaded(null, out var note), note);
+        return BigOcr.Pdf.Ocr2Pdf.ReadBackPage(pdf, page).Text;
+    }
+
     [Fact]
     public void RefusesToRunWithoutServerFlag()
     {
@@ -118,5 +124,110 @@ public class WorkerTests
         Assert.Equal("1", r.GetProperty("id").GetString());
         Assert.Equal(2, r.GetProperty("pages").GetInt32());
         Assert.Equal(0x89, File.ReadAllBytes(png)[0]);
+    }
+
+    [Fact]
+    public void PdfToJpegPdfAndPageTwo()
+    {
+        var dir = Samples.TempDir();
+        var pdf = HandPdf.TwoPages(dir);
+        using var w = new WorkerProcess();
+        var jpg = Path.Combine(dir, "first.jpg");
+        Ok(w.Job(new { inputPath = pdf, outputPath = jpg }));
+        Assert.Equal(new byte[] { 0xFF, 0xD8 }, File.ReadAllBytes(jpg)[..2]);
+        var copy = Path.Combine(dir, "out", "copy.pdf");
+        Assert.Equal(2, w.Job(new { inputPath = pdf, outputPath = copy }).GetProperty("pages").GetInt32());
+        Assert.Contains("Banana", PdfText(copy, 1));
+        var p1 = Path.Combine(dir, "p1.png");
+        var p2 = Path.Combine(dir, "p2.png");
+        Ok(w.Job(new { inputPath = pdf, outputPath = p1, fmt = "PageSeq", pageIndex = 0 }));
+        Ok(w.Job(new { inputPath = pdf, outputPath = p2, fmt = "PageSeq", pageIndex = 1 }));
+        Assert.NotEqual(File.ReadAllBytes(p1), File.ReadAllBytes(p2));
+        Assert.Equal("OUT_OF_RANGE", Code(w.Job(new { inputPath = pdf, outputPath = p2, fmt = "PageSeq", pageIndex = 2 })));
+    }
+
+    [Fact]
+    public void JpgMultiWritesAPicturePerPage()
+    {
+        var dir = Samples.TempDir();
+        var pdf = HandPdf.TwoPages(dir);
+        using var w = new WorkerProcess();
+        var folder = Path.Combine(dir, "pages");
+        var r = w.Job(new { inputPath = pdf, outputPath = folder, fmt = "JpgMulti", baseFileName = "doc" });
+        Ok(r);
+        var files = Directory.GetFiles(folder, "*.jpg");
+        Assert.Equal(2, files.Length);
+        Assert.All(files, f => Assert.Equal(0xFF, File.ReadAllBytes(f)[0]));
+    }
+
+    [Fact]
+    public void SearchTocAndSelectionReadTheText()
+    {
+        var dir = Samples.TempDir();
+        var pdf = HandPdf.TwoPages(dir);
+        using var w = new WorkerProcess();
+        var hits = Path.Combine(dir, "hits.txt");
+        Ok(w.Job(new { inputPath = pdf, outputPath = hits, fmt = "Search", searchText = "Banana" }));
+        var hitLines = File.ReadAllLines(hits).Where(l => l.Length > 0).ToList();
+        Assert.StartsWith("1 ", Assert.Single(hitLines));
+        var toc = Path.Combine(dir, "toc.txt");
+        Ok(w.Job(new { inputPath = pdf, outputPath = toc, fmt = "Toc" }));
+        Assert.Equal(["1\t0\tIntro", "1\t1\tFruit"], File.ReadAllLines(toc).Where(l => l.Length > 0));
+        var sel = Path.Combine(dir, "sel.txt");
+        Ok(w.Job(new { inputPath = pdf, outputPath = sel, fmt = "SelText", pageIndex = 0, fromX = 0.125f, fromY = 0.13f, toX = 0.25f, toY = 0.13f }));
+        var text = File.ReadAllText(sel);
+        Assert.Contains("Alpha", text);
+        Assert.DoesNotContain("Hello", text);
+    }
+
+    [Fact]
+    public void OcrJobsReadPrintedWords()
+    {
+        var dir = Samples.TempDir();
+        var png = Printed.Image(dir, "words.png", ImageFormat.Png);
+        using var w = new WorkerProcess();
+        var txt = Path.Combine(dir, "o.txt");
+        Ok(w.Job(new { inputPath = png, outputPath = txt, fmt = "OcrTxt" }));
+        var read = File.ReadAllText(txt);
+        Assert.Contains("Hello", read);
+        Assert.Contains("사과", read);
+        var pdf = Path.Combine(dir, "o.pdf");
+        Ok(w.Job(new { inputPath = png, outputPath = pdf, fmt = "OcrPdf" }));
+        Assert.Contains("Apple", PdfText(pdf, 0));
+        var html = Path.Combine(dir, "o.html");
+        Ok(w.Job(new { inputPath = Printed.Image(dir, "ruled.png", ImageFormat.Png, ruled: true), outputPath = html, fmt = "OcrHtml" }));
+        var page = File.ReadAllText(html);
+        Assert.Contains("<table", page);
+        Assert.Contains("Hello", page);
+    }
+
+    [Fact]
+    public void FileInformationOfAnUnknownKind()
+    {
+        var dir = Samples.TempDir();
+        var file = Path.Combine(dir, "notes.xyz");
+        File.WriteAllText(file, "12345");
+        using var w = new WorkerProcess();
+        var info = Path.Combine(dir, "info.txt");
+        Ok(w.Job(new { inputPath = file, outputPath = info }));
+        var text = File.ReadAllText(info);
+        Assert.Contains("표시 이름: notes.xyz", text);
+        Assert.Contains("형식: XYZ 파일", text);
+        Assert.Contains("(5 바이트)", text);
+    }
+
+    [Fact]
+    public void Refusals()
+    {
+        var dir = Samples.TempDir();
+        var pdf = HandPdf.TwoPages(dir);
+        var xlsx = Path.Combine(dir, "book.xlsx");
+        File.WriteAllBytes(xlsx, [0x50, 0x4B, 3, 4, 0, 0]);
+        using var w = new WorkerProcess();
+        Assert.Equal("NOT_AUTHORIZED", Code(w.Job(new { inputPath = xlsx, outputPath = Path.Combine(dir, "b.pdf") })));
+        Assert.Equal("NOT_HELD", Code(w.Job(new { inputPath = pdf, outputPath = Path.Combine(dir, "s.txt"), fmt = "LayoutStatus" })));
+        var missing = Path.Combine(dir, "m.png");
+        Assert.Equal("FILE_NOT_FOUND", Code(w.Job(new { inputPath = Path.Combine(dir, "none.pdf"), outputPath = missing, fmt = "PageSeq" })));
+        Assert.False(File.Exists(missing));
     }
 }
