@@ -1,9 +1,15 @@
 /*
  * Stand-in for GemBox.Document (a commercial library no registry here serves): the types and
- * members that 003's WordConverter calls, and WpfHelper, whose dispatcher does nothing here.
+ * members that 003's WordConverter calls, and WpfHelper, whose dispatcher does nothing here. .docx
+ * documents are read with DocumentFormat.OpenXml (paragraphs in order, page breaks kept) and laid
+ * onto A4 pages; .doc, .rtf and .odt, which no served package reads, make Load throw. Save draws
+ * the pages (GemBox.StandIn.TextPages, SkiaSharp) into a PDF, or one page into a PNG or JPEG.
  * SetLicense checks nothing and unlocks nothing.
  */
 using System.Text;
+using DocumentFormat.OpenXml.Packaging;
+using GemBox.StandIn;
+using W = DocumentFormat.OpenXml.Wordprocessing;
 
 namespace GemBox.Document;
 
@@ -57,21 +63,77 @@ public sealed class ImageSaveOptions : SaveOptions
 
 public sealed class DocumentPaginator
 {
-    public List<string> Pages { get; } = new();
+    internal DocumentPaginator(List<TextPage> pages) => Pages = pages.Select(p => string.Join("\n", p.Texts.Select(t => t.Text))).ToList();
+    /// <summary>Each laid-out page's text.</summary>
+    public List<string> Pages { get; }
 }
 
 public sealed class DocumentModel
 {
+    private const float PageWidth = 595f, PageHeight = 842f, Margin = 72f, TextSize = 12f, Leading = 18f;
+    private readonly List<TextPage> _pages = new();
+
     public StringBuilder Content { get; } = new();
 
-    public DocumentPaginator GetPaginator() =>
-        throw new NotSupportedException("GemBox.Document stand-in: pages are issue #25");
+    public DocumentPaginator GetPaginator() => new(_pages);
 
     public static DocumentModel Load(string path) => Load(path, null);
 
-    public static DocumentModel Load(string path, LoadOptions? options) =>
-        throw new NotSupportedException("GemBox.Document stand-in: loading is issue #25");
+    public static DocumentModel Load(string path, LoadOptions? options)
+    {
+        var ext = Path.GetExtension(path).ToLowerInvariant();
+        if (options is null && ext is not (".docx" or ".docm" or ".dotx" or ".dotm"))
+            throw new NotSupportedException("이 형식의 문서는 읽을 수 없습니다: " + ext);
+        var model = new DocumentModel();
+        using var package = WordprocessingDocument.Open(path, false);
+        var body = package.MainDocumentPart?.Document?.Body ?? throw new InvalidDataException("문서 본문이 없습니다.");
+        var page = model.NewPage();
+        float y = Margin;
+        foreach (var paragraph in body.Descendants<W.Paragraph>())
+        {
+            if (paragraph.ParagraphProperties?.PageBreakBefore is not null && y > Margin) { page = model.NewPage(); y = Margin; }
+            // Runs are gathered into pieces split at page breaks; each piece goes on its own page.
+            var pieces = new List<StringBuilder> { new() };
+            foreach (var element in paragraph.Descendants())
+            {
+                if (element is W.Text text) pieces[^1].Append(text.Text);
+                else if (element is W.TabChar) pieces[^1].Append('\t');
+                else if (element is W.Break br && br.Type?.Value == W.BreakValues.Page) pieces.Add(new());
+            }
+            model.Content.AppendLine(string.Concat(pieces.Select(p => p.ToString())));
+            for (int i = 0; i < pieces.Count; i++)
+            {
+                if (i > 0) { page = model.NewPage(); y = Margin; }
+                foreach (var line in TextPages.Wrap(pieces[i].ToString(), TextSize, PageWidth - 2 * Margin))
+                {
+                    if (y + Leading > PageHeight - Margin) { page = model.NewPage(); y = Margin; }
+                    y += Leading;
+                    if (line.Length > 0) page.Texts.Add((Margin, y, TextSize, line));
+                }
+            }
+        }
+        return model;
+    }
 
-    public void Save(string path, SaveOptions options) =>
-        throw new NotSupportedException("GemBox.Document stand-in: saving is issue #25");
+    private TextPage NewPage()
+    {
+        var page = new TextPage(PageWidth, PageHeight);
+        _pages.Add(page);
+        return page;
+    }
+
+    public void Save(string path, SaveOptions options)
+    {
+        switch (options)
+        {
+            case PdfSaveOptions:
+                TextPages.SavePdf(_pages, path, _ => options.Report());
+                break;
+            case ImageSaveOptions image:
+                if (image.PageNumber < 0 || image.PageNumber >= _pages.Count)
+                    throw new ArgumentOutOfRangeException(nameof(options), $"page {image.PageNumber} of {_pages.Count}");
+                TextPages.SaveImage(_pages[image.PageNumber], path, image.Format == ImageSaveFormat.Png, image.Width, 90, _ => options.Report());
+                break;
+        }
+    }
 }

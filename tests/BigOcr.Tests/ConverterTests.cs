@@ -99,3 +99,119 @@ public class ExcelConverterTests
         Assert.Equal("LOAD_FAIL", Run(junk, Path.Combine(dir, "o.pdf")).ErrorCode);
     }
 }
+
+public class PresentationAndWordConverterTests
+{
+    private static readonly string[][] Slides = [["첫 번째 슬라이드", "Quarterly plan"], ["두 번째 슬라이드", "Budget review"], ["세 번째 슬라이드"]];
+
+    public static string Deck(string dir)
+    {
+        var path = Path.Combine(dir, "deck.pptx");
+        using var doc = DocumentFormat.OpenXml.Packaging.PresentationDocument.Create(path, DocumentFormat.OpenXml.PresentationDocumentType.Presentation);
+        var part = doc.AddPresentationPart();
+        var ids = new DocumentFormat.OpenXml.Presentation.SlideIdList();
+        uint n = 256;
+        foreach (var texts in Slides)
+        {
+            var slidePart = part.AddNewPart<DocumentFormat.OpenXml.Packaging.SlidePart>();
+            var tree = new DocumentFormat.OpenXml.Presentation.ShapeTree();
+            tree.Append(new DocumentFormat.OpenXml.Presentation.Shape(new DocumentFormat.OpenXml.Presentation.TextBody(
+                texts.Select(t => new DocumentFormat.OpenXml.Drawing.Paragraph(new DocumentFormat.OpenXml.Drawing.Run(new DocumentFormat.OpenXml.Drawing.Text(t)))))));
+            slidePart.Slide = new DocumentFormat.OpenXml.Presentation.Slide(new DocumentFormat.OpenXml.Presentation.CommonSlideData(tree));
+            ids.Append(new DocumentFormat.OpenXml.Presentation.SlideId { Id = n++, RelationshipId = part.GetIdOfPart(slidePart) });
+        }
+        part.Presentation = new DocumentFormat.OpenXml.Presentation.Presentation(ids,
+            new DocumentFormat.OpenXml.Presentation.SlideSize { Cx = 9144000, Cy = 6858000 });
+        return path;
+    }
+
+    /// <summary>Two pages: a Korean paragraph, a page break, then the second page's words.</summary>
+    public static string Letter(string dir)
+    {
+        var path = Path.Combine(dir, "letter.docx");
+        using var doc = DocumentFormat.OpenXml.Packaging.WordprocessingDocument.Create(path, DocumentFormat.OpenXml.WordprocessingDocumentType.Document);
+        var main = doc.AddMainDocumentPart();
+        main.Document = new DocumentFormat.OpenXml.Wordprocessing.Document(new DocumentFormat.OpenXml.Wordprocessing.Body(
+            new DocumentFormat.OpenXml.Wordprocessing.Paragraph(new DocumentFormat.OpenXml.Wordprocessing.Run(new DocumentFormat.OpenXml.Wordprocessing.Text("계약서 초안 first page"))),
+            new DocumentFormat.OpenXml.Wordprocessing.Paragraph(new DocumentFormat.OpenXml.Wordprocessing.Run(
+                new DocumentFormat.OpenXml.Wordprocessing.Break { Type = DocumentFormat.OpenXml.Wordprocessing.BreakValues.Page },
+                new DocumentFormat.OpenXml.Wordprocessing.Text("납품 조건 second page")))));
+        return path;
+    }
+
+    private static ServerJobResult Run(IConverter converter, string input, string output, WorkerFmt fmt = WorkerFmt.Auto, int page = 0)
+    {
+        converter.Convert(new WorkerJobArgs { InputPath = input, OutputPath = output, Fmt = fmt, PageIndex = page }, out var result);
+        return result;
+    }
+
+    [Fact]
+    public void DeckToPdfJpegAndText()
+    {
+        var dir = Samples.TempDir();
+        var deck = Deck(dir);
+        var pdf = Path.Combine(dir, "deck.pdf");
+        var r = Run(new PresentationConverter(), deck, pdf);
+        Assert.True(r.Ok, r.ErrorMessage);
+        Assert.Equal(3, r.Pages);
+        Assert.Contains("Budget review", WorkerTests.PdfText(pdf, 1));
+        Assert.Contains("세 번째", WorkerTests.PdfText(pdf, 2));
+        var jpg = Path.Combine(dir, "deck.jpg");
+        Assert.True(Run(new PresentationConverter(), deck, jpg).Ok);
+        Assert.Equal(0xFF, File.ReadAllBytes(jpg)[0]);
+        var txt = Path.Combine(dir, "deck.txt");
+        Assert.True(Run(new PresentationConverter(), deck, txt).Ok);
+        Assert.Equal(Slides.SelectMany(s => s), File.ReadAllLines(txt).Where(l => l.Length > 0));
+    }
+
+    [Fact]
+    public void DeckPageSeqDrawsSlideTwo()
+    {
+        var dir = Samples.TempDir();
+        var deck = Deck(dir);
+        var converter = new PresentationConverter();
+        var p1 = Path.Combine(dir, "s1.png");
+        var p2 = Path.Combine(dir, "s2.png");
+        Assert.True(Run(converter, deck, p1, WorkerFmt.PageSeq, 0).Ok);
+        Assert.True(Run(converter, deck, p2, WorkerFmt.PageSeq, 1).Ok);
+        Assert.NotEqual(File.ReadAllBytes(p1), File.ReadAllBytes(p2));
+        Assert.Equal("OUT_OF_RANGE", Run(converter, deck, p2, WorkerFmt.PageSeq, 3).ErrorCode);
+    }
+
+    [Fact]
+    public void LetterToPdfTextAndPageTwo()
+    {
+        var dir = Samples.TempDir();
+        var letter = Letter(dir);
+        var pdf = Path.Combine(dir, "letter.pdf");
+        var r = Run(new WordConverter(), letter, pdf);
+        Assert.True(r.Ok, r.ErrorMessage);
+        Assert.Equal(2, r.Pages);
+        Assert.Contains("납품 조건", WorkerTests.PdfText(pdf, 1));
+        Assert.DoesNotContain("납품", WorkerTests.PdfText(pdf, 0));
+        var txt = Path.Combine(dir, "letter.txt");
+        Assert.True(Run(new WordConverter(), letter, txt).Ok);
+        Assert.Equal(["계약서 초안 first page", "납품 조건 second page"], File.ReadAllLines(txt));
+        var jpg = Path.Combine(dir, "p2.jpg");
+        Assert.True(Run(new WordConverter(), letter, jpg, WorkerFmt.PageSeq, 1).Ok);
+        Assert.Equal(0xFF, File.ReadAllBytes(jpg)[0]);
+    }
+
+    [Fact]
+    public void MissingOrUnreadableDocumentsFail()
+    {
+        var dir = Samples.TempDir();
+        var junkDeck = Path.Combine(dir, "junk.pptx");
+        var junkLetter = Path.Combine(dir, "junk.docx");
+        File.WriteAllText(junkDeck, "not a deck");
+        File.WriteAllText(junkLetter, "not a letter");
+        var oldLetter = Path.Combine(dir, "old.doc");
+        File.WriteAllBytes(oldLetter, [0xD0, 0xCF, 0x11, 0xE0, 0xA1, 0xB1, 0x1A, 0xE1]);
+        var outPdf = Path.Combine(dir, "o.pdf");
+        Assert.Equal("FILE_NOT_FOUND", Run(new PresentationConverter(), Path.Combine(dir, "none.pptx"), outPdf).ErrorCode);
+        Assert.Equal("FILE_NOT_FOUND", Run(new WordConverter(), Path.Combine(dir, "none.docx"), outPdf).ErrorCode);
+        Assert.Equal("LOAD_FAIL", Run(new PresentationConverter(), junkDeck, outPdf).ErrorCode);
+        Assert.Equal("LOAD_FAIL", Run(new WordConverter(), junkLetter, outPdf).ErrorCode);
+        Assert.Equal("LOAD_FAIL", Run(new WordConverter(), oldLetter, outPdf).ErrorCode);
+    }
+}
