@@ -1,7 +1,8 @@
 /*
  * Stand-in for Aspose.CAD (a commercial CAD library no registry here serves): the types and
- * members that 003's CadConverter and CadSend call. License.SetLicense checks nothing and unlocks
- * nothing.
+ * members that 003's CadConverter and CadSend call. Image.Load reads ASCII DXF (Dxf.cs); every other
+ * drawing format makes it throw. Save draws the entities with SkiaSharp (Render.cs) into PNG, JPEG
+ * or PDF. License.SetLicense checks nothing and unlocks nothing.
  */
 namespace Aspose.CAD
 {
@@ -31,21 +32,26 @@ namespace Aspose.CAD
 
     public abstract class Image : IDisposable
     {
-        public virtual UnitType UnitType => UnitType.Unitless;
+        public virtual UnitType UnitType { get; internal set; } = UnitType.Unitless;
         public virtual int Width => 0;
         public virtual int Height => 0;
 
-        public static Image Load(Stream stream) =>
-            throw new NotSupportedException("Aspose.CAD stand-in: reading drawings is issue #26");
+        public static Image Load(Stream stream) => Dxf.Read(stream);
 
-        public static Image Load(string path) =>
-            throw new NotSupportedException("Aspose.CAD stand-in: reading drawings is issue #26");
+        public static Image Load(string path)
+        {
+            using var stream = File.OpenRead(path);
+            return Load(stream);
+        }
 
-        public void Save(string path, ImageOptions.ImageOptionsBase options) =>
-            throw new NotSupportedException("Aspose.CAD stand-in: rendering is issue #26");
+        public void Save(string path, ImageOptions.ImageOptionsBase options)
+        {
+            using var stream = File.Create(path);
+            Save(stream, options);
+        }
 
         public void Save(Stream stream, ImageOptions.ImageOptionsBase options) =>
-            throw new NotSupportedException("Aspose.CAD stand-in: rendering is issue #26");
+            Render.Save((FileFormats.Cad.CadImage)this, stream, options);
 
         public void Dispose() { }
     }
@@ -126,6 +132,7 @@ namespace Aspose.CAD.FileFormats.Cad.CadTables
     public sealed class CadLayerTable
     {
         public string Name { get; set; } = string.Empty;
+        internal int ColorIndex { get; set; } = 7;
     }
 
     public sealed class CadBlockTableObject
@@ -149,9 +156,28 @@ namespace Aspose.CAD.FileFormats.Cad
         public IEnumerable<CadEntityBase> Entities { get; set; } = new List<CadEntityBase>();
         public Cad3DPoint MinPoint { get; private set; } = new();
         public Cad3DPoint MaxPoint { get; private set; } = new();
+        public override int Width => (int)Math.Ceiling(MaxPoint.X - MinPoint.X);
+        public override int Height => (int)Math.Ceiling(MaxPoint.Y - MinPoint.Y);
 
-        public void GetBounds() => throw new NotSupportedException("Aspose.CAD stand-in: extents are issue #26");
-        public void UpdateSize(bool force) => throw new NotSupportedException("Aspose.CAD stand-in: extents are issue #26");
+        internal CadBlockEntity? Block(string? name) => name != null && BlockEntities.Contains(name) ? BlockEntities[name] as CadBlockEntity : null;
+
+        /// <summary>Fills each entity's Bounds with the points it is drawn through, blocks placed, then the extents.</summary>
+        public void GetBounds()
+        {
+            foreach (var e in Entities) e.Bounds = Render.Strokes(this, e, Render.Identity).SelectMany(s => s)
+                .Concat(Render.TextPoints(this, e, Render.Identity)).Select(p => new Cad3DPoint { X = p.X, Y = p.Y }).ToList();
+            UpdateSize(true);
+        }
+
+        /// <summary>Sets MinPoint and MaxPoint to the extents of the current entities.</summary>
+        public void UpdateSize(bool force)
+        {
+            var points = Entities.SelectMany(e => e.Bounds ?? []).Where(p => !double.IsNaN(p.X) && !double.IsNaN(p.Y)).ToList();
+            if (points.Count == 0 && Entities.Any(e => e.Bounds is null)) { GetBounds(); return; }
+            if (points.Count == 0) { MinPoint = new(); MaxPoint = new(); return; }
+            MinPoint = new Cad3DPoint { X = points.Min(p => p.X), Y = points.Min(p => p.Y) };
+            MaxPoint = new Cad3DPoint { X = points.Max(p => p.X), Y = points.Max(p => p.Y) };
+        }
     }
 }
 
@@ -163,13 +189,37 @@ namespace Aspose.CAD.FileFormats.Cad.CadObjects
     public abstract class CadEntityBase
     {
         public string LayerName { get; set; } = "0";
+        /// <summary>AutoCAD colour index; 256 is by layer, 7 the colour opposite the background.</summary>
+        internal int ColorIndex { get; set; } = 256;
         /// <summary>The points that bound the entity, filled by CadImage.GetBounds.</summary>
         public List<Cad3DPoint>? Bounds { get; set; }
     }
 
-    public sealed class CadLine : CadEntityBase { }
+    public sealed class CadLine : CadEntityBase
+    {
+        internal Cad2DPoint Start { get; set; } = new();
+        internal Cad2DPoint End { get; set; } = new();
+    }
+
     public sealed class CadViewport : CadEntityBase { }
-    public sealed class CadInsertObject : CadEntityBase { public string? Name { get; set; } }
+
+    public sealed class CadInsertObject : CadEntityBase
+    {
+        public string? Name { get; set; }
+        internal Cad2DPoint Point { get; set; } = new();
+        internal double ScaleX { get; set; } = 1;
+        internal double ScaleY { get; set; } = 1;
+        internal double Rotation { get; set; }
+        internal List<CadEntityBase> Attributes { get; } = new();
+    }
+
+    /// <summary>What TEXT, MTEXT and ATTRIB share: where the text stands and how high it is.</summary>
+    internal interface ICadPlacedText
+    {
+        Cad2DPoint At { get; set; }
+        double TextHeight { get; set; }
+        string Shown { get; }
+    }
 
     public sealed class CadLwPolyline : CadEntityBase
     {
@@ -178,16 +228,24 @@ namespace Aspose.CAD.FileFormats.Cad.CadObjects
         public List<double>? Bugle { get; set; }
     }
 
-    public sealed class CadText : CadEntityBase
+    public sealed class CadText : CadEntityBase, ICadPlacedText
     {
         public string DefaultValue { get; set; } = string.Empty;
         public string? StyleType { get; set; }
+        Cad2DPoint ICadPlacedText.At { get; set; } = new();
+        double ICadPlacedText.TextHeight { get; set; } = 2.5;
+        string ICadPlacedText.Shown => DefaultValue;
     }
 
-    public sealed class CadMText : CadEntityBase
+    public sealed class CadMText : CadEntityBase, ICadPlacedText
     {
         public string Text { get; set; } = string.Empty;
         public string? TextStyleName { get; set; }
+        Cad2DPoint ICadPlacedText.At { get; set; } = new();
+        double ICadPlacedText.TextHeight { get; set; } = 2.5;
+        /// <summary>The text without its inline codes; \P breaks lines.</summary>
+        string ICadPlacedText.Shown => System.Text.RegularExpressions.Regex.Replace(
+            System.Text.RegularExpressions.Regex.Replace(Text.Replace("\\P", "\n"), @"\\[A-Za-z][^;\\{}]*;|\\[A-Za-z]", string.Empty), "[{}]", string.Empty);
     }
 
     public sealed class CadBlockEntity
@@ -215,10 +273,13 @@ namespace Aspose.CAD.FileFormats.Cad.CadObjects
 
 namespace Aspose.CAD.FileFormats.Cad.CadObjects.AttEntities
 {
-    public sealed class CadAttrib : CadEntityBase
+    public sealed class CadAttrib : CadEntityBase, ICadPlacedText
     {
         public string? StyleType { get; set; }
         public string? AttributeTextStyleName { get; set; }
         public string DefaultText { get; set; } = string.Empty;
+        Cad2DPoint ICadPlacedText.At { get; set; } = new();
+        double ICadPlacedText.TextHeight { get; set; } = 2.5;
+        string ICadPlacedText.Shown => DefaultText;
     }
 }

@@ -215,3 +215,115 @@ public class PresentationAndWordConverterTests
         Assert.Equal("LOAD_FAIL", Run(new WordConverter(), oldLetter, outPdf).ErrorCode);
     }
 }
+
+public class CadConverterTests
+{
+    /// <summary>A 200×100 frame, a diagonal line, and Korean and English TEXT/MTEXT on layers 벽 and NOTE.</summary>
+    public static string Drawing(string dir)
+    {
+        string[] body =
+        [
+            "0", "SECTION", "2", "HEADER", "9", "$INSUNITS", "70", "4", "0", "ENDSEC",
+            "0", "SECTION", "2", "TABLES", "0", "TABLE", "2", "LAYER",
+            "0", "LAYER", "2", "벽", "62", "1", "0", "LAYER", "2", "NOTE", "62", "5", "0", "ENDTAB", "0", "ENDSEC",
+            "0", "SECTION", "2", "ENTITIES",
+            "0", "LWPOLYLINE", "8", "벽", "90", "4", "70", "1", "10", "0", "20", "0", "10", "200", "20", "0", "10", "200", "20", "100", "10", "0", "20", "100",
+            "0", "LINE", "8", "벽", "10", "0", "20", "0", "11", "200", "21", "100",
+            "0", "TEXT", "8", "NOTE", "10", "20", "20", "70", "40", "10", "1", "도면 제목 Plan",
+            "0", "MTEXT", "8", "NOTE", "10", "20", "20", "30", "40", "8", "1", "{\\fArial|b0;설명}\\PNotes here",
+            "0", "ENDSEC", "0", "EOF",
+        ];
+        var path = Path.Combine(dir, "plan.dxf");
+        File.WriteAllText(path, string.Join("\n", body) + "\n");
+        return path;
+    }
+
+    private static ServerJobResult Run(WorkerJobArgs args)
+    {
+        new CadConverter().Convert(args, out var result);
+        return result;
+    }
+
+    private static int DarkPixels(string path)
+    {
+        using var bmp = new System.Drawing.Bitmap(path);
+        int dark = 0;
+        for (int y = 0; y < bmp.Height; y++)
+            for (int x = 0; x < bmp.Width; x++)
+                if (bmp.GetPixel(x, y).GetBrightness() < 0.8) dark++;
+        return dark;
+    }
+
+    [Fact]
+    public void JpegAndPdfOfTheDrawing()
+    {
+        var dir = Samples.TempDir();
+        var dxf = Drawing(dir);
+        var jpg = Path.Combine(dir, "plan.jpg");
+        Assert.True(Run(new WorkerJobArgs { InputPath = dxf, OutputPath = jpg, Resolution = 400 }).Ok);
+        Assert.True(DarkPixels(jpg) > 400);
+        using (var bmp = new System.Drawing.Bitmap(jpg))
+            Assert.True(bmp.GetPixel(1, 1).GetBrightness() > 0.9);
+        var pdf = Path.Combine(dir, "plan.pdf");
+        Assert.True(Run(new WorkerJobArgs { InputPath = dxf, OutputPath = pdf }).Ok);
+        Assert.Contains("Plan", WorkerTests.PdfText(pdf, 0));
+    }
+
+    [Fact]
+    public void TextListsLayersAndTexts()
+    {
+        var dir = Samples.TempDir();
+        var txt = Path.Combine(dir, "plan.txt");
+        Assert.True(Run(new WorkerJobArgs { InputPath = Drawing(dir), OutputPath = txt }).Ok);
+        var text = File.ReadAllText(txt);
+        Assert.Contains("- 벽", text);
+        Assert.Contains("- NOTE", text);
+        Assert.Contains("- 도면 제목 Plan", text);
+        Assert.Contains("설명", text);
+    }
+
+    [Fact]
+    public void PngPageSeqDrawsAndRefusesOtherPages()
+    {
+        var dir = Samples.TempDir();
+        var dxf = Drawing(dir);
+        var png = Path.Combine(dir, "seq.png");
+        var r = Run(new WorkerJobArgs { InputPath = dxf, OutputPath = png, Fmt = WorkerFmt.PageSeq, Resolution = 300 });
+        Assert.True(r.Ok, r.ErrorMessage);
+        Assert.True(DarkPixels(png) > 400);
+        Assert.Equal("INVALID_ARG", Run(new WorkerJobArgs { InputPath = dxf, OutputPath = png, Fmt = WorkerFmt.PageSeq, PageIndex = 1 }).ErrorCode);
+    }
+
+    [Fact]
+    public void TilesWriteAFolderAndManifest()
+    {
+        var dir = Samples.TempDir();
+        var tiles = Path.Combine(dir, "tiles");
+        var r = Run(new WorkerJobArgs { InputPath = Drawing(dir), OutputPath = tiles, Fmt = WorkerFmt.Tiles, Resolution = 512 });
+        Assert.True(r.Ok, r.ErrorMessage);
+        var manifest = Assert.Single(r.OutputPaths);
+        Assert.True(File.Exists(manifest));
+        Assert.NotEmpty(Directory.GetFiles(tiles, "*.*", SearchOption.AllDirectories).Where(f => f != manifest));
+    }
+
+    [Fact]
+    public void SheetsInOneColourThroughCadSend()
+    {
+        var dir = Samples.TempDir();
+        var pdf = Path.Combine(dir, "sheets.pdf");
+        var r = Run(new WorkerJobArgs { InputPath = Drawing(dir), OutputPath = pdf, Cad = new CadJobOptions { Sheets = true, Mono = true } });
+        Assert.True(r.Ok, r.ErrorMessage);
+        Assert.True(r.Pages >= 1);
+        Assert.Contains("Plan", WorkerTests.PdfText(pdf, 0));
+    }
+
+    [Fact]
+    public void MissingOrUnreadableDrawingsFail()
+    {
+        var dir = Samples.TempDir();
+        Assert.Equal("FILE_NOT_FOUND", Run(new WorkerJobArgs { InputPath = Path.Combine(dir, "none.dxf"), OutputPath = Path.Combine(dir, "o.png") }).ErrorCode);
+        var dwg = Path.Combine(dir, "plan.dwg");
+        File.WriteAllBytes(dwg, [.. "AC1032"u8, 0, 0, 0, 0, 1, 2, 3]);
+        Assert.Equal("LOAD_FAIL", Run(new WorkerJobArgs { InputPath = dwg, OutputPath = Path.Combine(dir, "o.png") }).ErrorCode);
+    }
+}
