@@ -327,3 +327,134 @@ public class CadConverterTests
         Assert.Equal("LOAD_FAIL", Run(new WorkerJobArgs { InputPath = dwg, OutputPath = Path.Combine(dir, "o.png") }).ErrorCode);
     }
 }
+
+public class BigHwpConverterTests
+{
+    public const string Word = "바나나특가";
+
+    /// <summary>An outline heading, then 80 paragraphs of Korean text (three A4 pages); paragraph 50 holds the word.</summary>
+    public static string Hwpx(string dir)
+    {
+        var path = Path.Combine(dir, "report.hwpx");
+        var paras = new System.Text.StringBuilder("<hp:p id=\"0\" paraPrIDRef=\"1\"><hp:run><hp:t>사업 계획 &amp; 개요</hp:t></hp:run></hp:p>");
+        for (int i = 1; i <= 80; i++)
+            paras.Append($"<hp:p id=\"{i}\" paraPrIDRef=\"0\"><hp:run><hp:t>{i}번째 문단입니다 {(i == 50 ? Word : "내용")}</hp:t></hp:run></hp:p>");
+        using (var zip = System.IO.Compression.ZipFile.Open(path, System.IO.Compression.ZipArchiveMode.Create))
+        {
+            void Add(string name, string text)
+            {
+                using var w = new StreamWriter(zip.CreateEntry(name).Open());
+                w.Write(text);
+            }
+            Add("mimetype", "application/hwp+zip");
+            Add("Contents/header.xml", "<hh:head><hh:paraPr id=\"0\"><hh:heading type=\"NONE\" idRef=\"0\" level=\"0\"/></hh:paraPr>"
+                + "<hh:paraPr id=\"1\"><hh:heading type=\"OUTLINE\" idRef=\"0\" level=\"0\"/></hh:paraPr></hh:head>");
+            Add("Contents/section0.xml", $"<hs:sec>{paras}</hs:sec>");
+        }
+        return path;
+    }
+
+    private static ServerJobResult Run(BigHwpConverter c, WorkerJobArgs args)
+    {
+        c.Convert(args, out var result);
+        return result;
+    }
+
+    private static WorkerJobArgs Job(string input, string output, WorkerFmt fmt = WorkerFmt.Auto, int page = 0) =>
+        new() { InputPath = input, OutputPath = output, Fmt = fmt, PageIndex = page };
+
+    [Fact]
+    public void PngAndJpegOfPageOne()
+    {
+        var dir = Samples.TempDir();
+        var hwpx = Hwpx(dir);
+        var png = Path.Combine(dir, "p1.png");
+        var r = Run(new BigHwpConverter(), Job(hwpx, png));
+        Assert.True(r.Ok, r.ErrorMessage);
+        Assert.Equal(3, r.Pages);
+        using (var bmp = new System.Drawing.Bitmap(png)) Assert.Equal(1024, bmp.Height);
+        var jpg = Path.Combine(dir, "p1.jpg");
+        Assert.True(Run(new BigHwpConverter(), Job(hwpx, jpg)).Ok);
+        Assert.Equal(0xFF, File.ReadAllBytes(jpg)[0]);
+    }
+
+    [Fact]
+    public void PageSeqFullAndProgressiveWithLayoutStatus()
+    {
+        var dir = Samples.TempDir();
+        var hwpx = Hwpx(dir);
+        var full = Run(new BigHwpConverter(), new WorkerJobArgs { InputPath = hwpx, OutputPath = Path.Combine(dir, "f2.png"), Fmt = WorkerFmt.PageSeq, PageIndex = 1, Layout = LayoutMode.Full });
+        Assert.True(full.Ok, full.ErrorMessage);
+        var converter = new BigHwpConverter();
+        var before = Run(converter, Job(hwpx, Path.Combine(dir, "s.txt"), WorkerFmt.LayoutStatus));
+        Assert.Equal("NOT_HELD", before.ErrorCode);
+        var progressive = Run(converter, new WorkerJobArgs { InputPath = hwpx, OutputPath = Path.Combine(dir, "p2.png"), Fmt = WorkerFmt.PageSeq, PageIndex = 1, Layout = LayoutMode.Progressive });
+        Assert.True(progressive.Ok, progressive.ErrorMessage);
+        Assert.True(progressive.Pages >= 2);
+        Assert.Equal(File.ReadAllBytes(Path.Combine(dir, "f2.png")), File.ReadAllBytes(Path.Combine(dir, "p2.png")));
+        var status = Run(converter, Job(hwpx, Path.Combine(dir, "s.txt"), WorkerFmt.LayoutStatus));
+        Assert.True(status.Ok, status.ErrorMessage);
+        Assert.False(string.IsNullOrEmpty(status.Layout));
+        Assert.Equal("OUT_OF_RANGE", Run(new BigHwpConverter(), new WorkerJobArgs { InputPath = hwpx, OutputPath = Path.Combine(dir, "x.png"), Fmt = WorkerFmt.PageSeq, PageIndex = 9 }).ErrorCode);
+    }
+
+    [Fact]
+    public void PdfAndTextHoldTheParagraphs()
+    {
+        var dir = Samples.TempDir();
+        var hwpx = Hwpx(dir);
+        var pdf = Path.Combine(dir, "r.pdf");
+        var r = Run(new BigHwpConverter(), Job(hwpx, pdf));
+        Assert.True(r.Ok, r.ErrorMessage);
+        Assert.Contains("사업 계획", WorkerTests.PdfText(pdf, 0));
+        Assert.Contains(Word, WorkerTests.PdfText(pdf, 1));
+        var txt = Path.Combine(dir, "r.txt");
+        Assert.True(Run(new BigHwpConverter(), Job(hwpx, txt, WorkerFmt.Txt)).Ok);
+        var lines = File.ReadAllLines(txt);
+        Assert.Equal("사업 계획 & 개요", lines[0]);
+        Assert.Equal($"50번째 문단입니다 {Word}", lines[50]);
+    }
+
+    [Fact]
+    public void SearchTocAndSelection()
+    {
+        var dir = Samples.TempDir();
+        var hwpx = Hwpx(dir);
+        var converter = new BigHwpConverter();
+        var hits = Path.Combine(dir, "hits.txt");
+        var r = Run(converter, new WorkerJobArgs { InputPath = hwpx, OutputPath = hits, Fmt = WorkerFmt.Search, SearchText = Word });
+        Assert.True(r.Ok, r.ErrorMessage);
+        Assert.StartsWith("1 ", Assert.Single(File.ReadAllLines(hits).Where(l => l.Length > 0 && char.IsDigit(l[0]))));
+        var toc = Path.Combine(dir, "toc.txt");
+        Assert.True(Run(converter, Job(hwpx, toc, WorkerFmt.Toc)).Ok);
+        Assert.Equal(["1\t0\t사업 계획 & 개요"], File.ReadAllLines(toc).Where(l => l.Length > 0));
+        // Paragraph 2 lies below the 1in margin, the heading's line and paragraph 1's: 195..227 of 1403 px.
+        var sel = Path.Combine(dir, "sel.txt");
+        r = Run(converter, new WorkerJobArgs { InputPath = hwpx, OutputPath = sel, Fmt = WorkerFmt.SelText, PageIndex = 0, FromX = 0.13f, FromY = 0.15f, ToX = 0.5f, ToY = 0.15f });
+        Assert.True(r.Ok, r.ErrorMessage);
+        var text = File.ReadAllText(sel);
+        Assert.Contains("2번째 문단", text);
+        Assert.DoesNotContain("3번째", text);
+    }
+
+    [Fact]
+    public void MissingOrUnreadableDocumentsFail()
+    {
+        var dir = Samples.TempDir();
+        Assert.Equal("FILE_NOT_FOUND", Run(new BigHwpConverter(), Job(Path.Combine(dir, "none.hwpx"), Path.Combine(dir, "o.png"))).ErrorCode);
+        var junk = Path.Combine(dir, "junk.hwp");
+        File.WriteAllText(junk, "not a document");
+        Assert.Equal("LOAD_FAIL", Run(new BigHwpConverter(), Job(junk, Path.Combine(dir, "o.png"))).ErrorCode);
+    }
+
+    [Fact]
+    public void WorkerServesAPageOfTheDocument()
+    {
+        var dir = Samples.TempDir();
+        using var w = new WorkerProcess();
+        var png = Path.Combine(dir, "w2.png");
+        var r = w.Job(new { inputPath = Hwpx(dir), outputPath = png, fmt = "PageSeq", pageIndex = 1 });
+        Assert.True(r.GetProperty("ok").GetBoolean(), r.ToString());
+        Assert.Equal(0x89, File.ReadAllBytes(png)[0]);
+    }
+}
