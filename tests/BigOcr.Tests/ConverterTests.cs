@@ -354,6 +354,48 @@ public class BigHwpConverterTests
         return path;
     }
 
+    /// <summary>A compound file holding only a PrvText stream (UTF-16LE paragraphs), in regular sectors.</summary>
+    public static string Hwp(string dir, string text)
+    {
+        var data = System.Text.Encoding.Unicode.GetBytes(text.PadRight(2100, ' '));
+        int dataSectors = (data.Length + 511) / 512;
+        var file = new byte[512 * (3 + dataSectors)];
+        void U32(int at, uint v) => BitConverter.GetBytes(v).CopyTo(file, at);
+        void U16(int at, ushort v) => BitConverter.GetBytes(v).CopyTo(file, at);
+        new byte[] { 0xD0, 0xCF, 0x11, 0xE0, 0xA1, 0xB1, 0x1A, 0xE1 }.CopyTo(file, 0);
+        U16(24, 0x3E); U16(26, 3); U16(28, 0xFFFE); U16(30, 9); U16(32, 6);
+        U32(44, 1); U32(48, 1); U32(56, 4096); U32(60, 0xFFFFFFFE); U32(68, 0xFFFFFFFE);
+        for (int i = 0; i < 109; i++) U32(76 + 4 * i, i == 0 ? 0 : 0xFFFFFFFF);
+        int fat = 512, dirs = 1024;
+        for (int i = 0; i < 128; i++) U32(fat + 4 * i, 0xFFFFFFFF);
+        U32(fat, 0xFFFFFFFD); U32(fat + 4, 0xFFFFFFFE);
+        for (int i = 0; i < dataSectors; i++) U32(fat + 4 * (2 + i), i == dataSectors - 1 ? 0xFFFFFFFE : (uint)(3 + i));
+        void Entry(int at, string name, byte type, uint start, uint size)
+        {
+            System.Text.Encoding.Unicode.GetBytes(name).CopyTo(file, at);
+            U16(at + 64, (ushort)(2 * name.Length + 2));
+            file[at + 66] = type;
+            U32(at + 68, 0xFFFFFFFF); U32(at + 72, 0xFFFFFFFF); U32(at + 76, type == 5 ? 1u : 0xFFFFFFFF);
+            U32(at + 116, start); U32(at + 120, size);
+        }
+        Entry(dirs, "Root Entry", 5, 0xFFFFFFFE, 0);
+        Entry(dirs + 128, "PrvText", 2, 2, (uint)data.Length);
+        data.CopyTo(file, 512 * 3);
+        var path = Path.Combine(dir, "memo.hwp");
+        File.WriteAllBytes(path, file);
+        return path;
+    }
+
+    [Fact]
+    public void HwpPreviewTextIsRead()
+    {
+        var dir = Samples.TempDir();
+        var txt = Path.Combine(dir, "memo.txt");
+        var r = Run(new BigHwpConverter(), Job(Hwp(dir, "회의 메모\r\n다음 주 발표"), txt, WorkerFmt.Txt));
+        Assert.True(r.Ok, r.ErrorMessage);
+        Assert.Equal(["회의 메모", "다음 주 발표"], File.ReadAllLines(txt).Select(l => l.Trim()));
+    }
+
     private static ServerJobResult Run(BigHwpConverter c, WorkerJobArgs args)
     {
         c.Convert(args, out var result);

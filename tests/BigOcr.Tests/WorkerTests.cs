@@ -58,12 +58,13 @@ public sealed class WorkerProcess : IDisposable
     public static string Exe => Path.Combine(McpHarness.Root, "003_BigConvWorker", "bin", McpHarness.Config, "net10.0", "bigconv-worker");
     private readonly Process _p;
 
-    public WorkerProcess()
+    public WorkerProcess(int retireAfterJobs = 0)
     {
         var psi = new ProcessStartInfo(Exe, "--server")
             { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, StandardOutputEncoding = Encoding.UTF8 };
         psi.Environment["BIGOCR_TTF"] = Samples.Ttf;
         psi.Environment["BIGOCR_READ"] = Path.Combine(AppContext.BaseDirectory, "bigocr-read");
+        if (retireAfterJobs > 0) psi.Environment["BIGCONV_RETIRE_JOBS"] = retireAfterJobs.ToString();
         _p = Process.Start(psi)!;
         _p.ErrorDataReceived += (_, _) => { };
         _p.BeginErrorReadLine();
@@ -85,6 +86,13 @@ public sealed class WorkerProcess : IDisposable
     }
 
     public JsonElement Job(object job) => Send(JsonSerializer.Serialize(job));
+
+    /// <summary>Waits for the worker to end by itself and gives its exit code.</summary>
+    public int WaitForExit()
+    {
+        Assert.True(_p.WaitForExit(20000));
+        return _p.ExitCode;
+    }
 
     public void Dispose()
     {
@@ -124,6 +132,19 @@ public class WorkerTests
         Assert.Equal("1", r.GetProperty("id").GetString());
         Assert.Equal(2, r.GetProperty("pages").GetInt32());
         Assert.Equal(0x89, File.ReadAllBytes(png)[0]);
+    }
+
+    [Fact]
+    public void RetiresAfterItsJobCountButNotForRefusals()
+    {
+        var dir = Samples.TempDir();
+        var pdf = HandPdf.TwoPages(dir);
+        using var w = new WorkerProcess(retireAfterJobs: 1);
+        // A refusal does not count toward retiring; the next real job does, and the loop ends with 3.
+        Assert.Equal("NOT_HELD", Code(w.Job(new { inputPath = pdf, outputPath = Path.Combine(dir, "s.txt"), fmt = "LayoutStatus" })));
+        Ok(w.Job(new { inputPath = pdf, outputPath = Path.Combine(dir, "p.jpg") }));
+        Assert.Equal("retire", w.Next().GetProperty("type").GetString());
+        Assert.Equal(3, w.WaitForExit());
     }
 
     [Fact]
