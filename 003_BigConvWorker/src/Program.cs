@@ -156,7 +156,7 @@ internal static class Program
         // OCR-range and signature checks.
         if (job.Fmt == WorkerFmt.JpgMulti) return _pdfiumConverter;
         // OCR 출력 형식은 OCR 변환기로.
-        if (job.Fmt >= WorkerFmt.Txt && job.Fmt <= WorkerFmt.MdText) return _ocrConverter;
+        if (job.Fmt >= WorkerFmt.OcrTxt && job.Fmt <= WorkerFmt.MdText) return _ocrConverter;
         string ext = job.InputExtLower;
         // 확장자와 파일 시그니처가 어긋나면 시그니처에 맞는 가상 확장자로 라우팅한다.
         if (!string.IsNullOrEmpty(job.InputPath) && File.Exists(job.InputPath))

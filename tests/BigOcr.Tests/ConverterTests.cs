@@ -318,6 +318,32 @@ public class CadConverterTests
     }
 
     [Fact]
+    public void PdfDrawsThePaperLayoutThatCarriesTheDrawing()
+    {
+        // The model holds two short blue lines; the paper layout Layout1 (block record 1F) a red framed sheet and its title.
+        string[] body =
+        [
+            "0", "SECTION", "2", "BLOCKS", "0", "BLOCK", "2", "*Paper_Space", "330", "1F", "70", "0",
+            "0", "LWPOLYLINE", "8", "0", "62", "1", "90", "4", "70", "1", "10", "0", "20", "0", "10", "200", "20", "0", "10", "200", "20", "140", "10", "0", "20", "140",
+            "0", "LWPOLYLINE", "8", "0", "62", "1", "90", "4", "70", "1", "10", "5", "20", "5", "10", "195", "20", "5", "10", "195", "20", "135", "10", "5", "20", "135",
+            "0", "TEXT", "8", "0", "62", "1", "10", "20", "20", "15", "40", "12", "1", "SHEET TITLE",
+            "0", "ENDBLK", "0", "ENDSEC",
+            "0", "SECTION", "2", "ENTITIES",
+            "0", "LINE", "8", "0", "62", "5", "10", "0", "20", "0", "11", "10", "21", "0",
+            "0", "LINE", "8", "0", "62", "5", "10", "0", "20", "0", "11", "0", "21", "10",
+            "0", "ENDSEC",
+            "0", "SECTION", "2", "OBJECTS", "0", "LAYOUT", "330", "1A", "1", "Layout1", "71", "1", "330", "1F", "0", "ENDSEC", "0", "EOF",
+        ];
+        var dir = Samples.TempDir();
+        var dxf = Path.Combine(dir, "sheet.dxf");
+        File.WriteAllText(dxf, string.Join("\n", body) + "\n");
+        var pdf = Path.Combine(dir, "sheet.pdf");
+        var r = Run(new WorkerJobArgs { InputPath = dxf, OutputPath = pdf });
+        Assert.True(r.Ok, r.ErrorMessage);
+        Assert.Contains("SHEET TITLE", WorkerTests.PdfText(pdf, 0));
+    }
+
+    [Fact]
     public void MissingOrUnreadableDrawingsFail()
     {
         var dir = Samples.TempDir();
@@ -495,8 +521,13 @@ public class BigHwpConverterTests
         var dir = Samples.TempDir();
         using var w = new WorkerProcess();
         var png = Path.Combine(dir, "w2.png");
-        var r = w.Job(new { inputPath = Hwpx(dir), outputPath = png, fmt = "PageSeq", pageIndex = 1 });
+        var hwpx = Hwpx(dir);
+        var r = w.Job(new { inputPath = hwpx, outputPath = png, fmt = "PageSeq", pageIndex = 1 });
         Assert.True(r.GetProperty("ok").GetBoolean(), r.ToString());
         Assert.Equal(0x89, File.ReadAllBytes(png)[0]);
+        var txt = Path.Combine(dir, "w.txt");
+        r = w.Job(new { inputPath = hwpx, outputPath = txt, fmt = "Txt" });
+        Assert.True(r.GetProperty("ok").GetBoolean(), r.ToString());
+        Assert.Equal($"50번째 문단입니다 {Word}", File.ReadAllLines(txt)[50]);
     }
 }

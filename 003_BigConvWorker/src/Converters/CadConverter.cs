@@ -353,10 +353,10 @@ internal sealed class CadConverter : IConverter
             {
                 foreach (System.Collections.DictionaryEntry kv in be)
                 {
-                    // Any block key containing paper_space, in any letter case, adds its entity
-                    // count; values that cannot be enumerated add 0.
+                    // Any block key containing paper_space, in any letter case, adds the count of
+                    // its block's Entities; a value that is not a block adds 0.
                     if (kv.Key is string s && s.IndexOf("paper_space", StringComparison.OrdinalIgnoreCase) >= 0)
-                        paperEntCount += CountEnum(kv.Value);
+                        paperEntCount += CountEnum((kv.Value as CadBlockEntity)?.Entities);
                 }
             }
             if (paperEntCount == 0) return ModelOnly;
