@@ -7,7 +7,7 @@ using BigConvWorker.Converters;
 
 namespace BigConvWorker;
 
-/// <summary>출력 형식. Auto 는 출력 경로의 확장자로 고른다. Txt…MdText 는 OCR 변환기가 맡는다.</summary>
+/// <summary>출력 형식. Auto 는 출력 경로의 확장자로 고른다. OcrTxt…MdText 는 OCR 변환기가 맡고, Txt 는 입력 파일로 고른다.</summary>
 public enum WorkerFmt
 {
     Auto = 0, PageSeq, JpgMulti, Tiles, Search, Toc, SelText, LayoutStatus,
