@@ -76,8 +76,8 @@ public static class Pdfium
     }
 
     /// <summary>
-    /// This lock is separate from `PdfiumNative.Gate` and guards only the one-time
-    /// `FPDF_InitLibrary` call.
+    /// This lock is separate from `PdfiumNative.Gate` and guards the one-time resolver
+    /// registration and the one-time `FPDF_InitLibrary` call.
     /// </summary>
     private static readonly object InitGate = new();
 
@@ -87,6 +87,7 @@ public static class Pdfium
     /// </summary>
     private static void Prepare()
     {
+        lock (InitGate)
         if (!_resolverSet)
         {
             // The resolver matches only the exact library name; returning `IntPtr.Zero` for

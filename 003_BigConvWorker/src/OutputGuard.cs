@@ -27,6 +27,8 @@ internal sealed class OutputGuard
     /// </summary>
     private readonly Dictionary<string, (long len, DateTime mtime)> _before =
         new(StringComparer.OrdinalIgnoreCase);
+    /// <summary>Subfolders that were there before the conversion; cleanup leaves them.</summary>
+    private readonly HashSet<string> _dirsBefore = new(StringComparer.OrdinalIgnoreCase);
 
     private OutputGuard(string path, bool folder)
     {
@@ -38,8 +40,11 @@ internal sealed class OutputGuard
             // itself.
             _existed = Directory.Exists(path);
             if (_existed)
+            {
                 foreach (var f in new DirectoryInfo(path).EnumerateFiles("*", SearchOption.AllDirectories))
                     _before[f.FullName] = (f.Length, f.LastWriteTimeUtc);
+                _dirsBefore.UnionWith(Directory.EnumerateDirectories(path, "*", SearchOption.AllDirectories));
+            }
         }
         else
         {
@@ -88,16 +93,16 @@ internal sealed class OutputGuard
                 // rest.
                 try { f.Delete(); removed++; } catch { }
             }
-            // 비우게 된 하위폴더 정리(깊은 순). 출력폴더 자체는 호출 전부터 있던 거면 남긴다.
+            // 비우게 된 하위폴더 정리(깊은 순). 호출 전부터 있던 하위폴더와 출력폴더는 남긴다.
             var dirs = new List<string>(Directory.EnumerateDirectories(_path, "*", SearchOption.AllDirectories));
             // Sorting by path length, longest first, visits children before parents (out\a\b
             // before out\a), so a parent emptied by its children's removal is removed too.
             dirs.Sort((a, b) => b.Length.CompareTo(a.Length));
             foreach (var d in dirs)
-                if (!Directory.EnumerateFileSystemEntries(d).GetEnumerator().MoveNext())
+                if (!_dirsBefore.Contains(d) && !Directory.EnumerateFileSystemEntries(d).Any())
                     try { Directory.Delete(d); } catch { }
             // The root folder is removed only when Take found no folder there.
-            if (!_existed && !Directory.EnumerateFileSystemEntries(_path).GetEnumerator().MoveNext())
+            if (!_existed && !Directory.EnumerateFileSystemEntries(_path).Any())
                 try { Directory.Delete(_path); } catch { }
         }
         catch { /* 정리 실패가 변환 오류를 덮으면 안 된다 */ }

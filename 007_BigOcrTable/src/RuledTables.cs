@@ -123,9 +123,10 @@ public static class RuledTables
                 }
 
                 var rEnd = r;
-                // The downward growth looks only at column c's bottom walls and taken marks, not
-                // at the other columns of the span.
-                while (rEnd + 1 < rows && !bottomWall[rEnd, c] && !taken[rEnd + 1, c])
+                // The downward growth needs every column of the span open below and untaken, and
+                // no inner wall between the span's columns in the next row.
+                while (rEnd + 1 < rows && Enumerable.Range(c, cEnd - c + 1).All(cc =>
+                    !bottomWall[rEnd, cc] && !taken[rEnd + 1, cc] && (cc == cEnd || !rightWall[rEnd + 1, cc])))
                 {
                     rEnd++;
                 }

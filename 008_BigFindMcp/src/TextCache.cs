@@ -294,7 +294,7 @@ sealed class TextCache {
     // Paths are compared as given, ordinally.
     static string Key(string path) => path;
 
-    static string Iso(DateTime utc) => utc.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'");
+    static string Iso(DateTime utc) => utc.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture);
 
     // Reads the fields that a text answer must carry. An answer without them is left uncached.
     static bool TryReadWindow(string payload, out string text, out long windowStart, out long total, out string source, out string modified, out string checkedAt, out string answerPath) {
@@ -328,7 +328,7 @@ sealed class TextCache {
 
     // Returns the answer re-cut to [offset, offset + want) within the window. Every other field
     // is kept as it was, and cache_state is replaced when `notice` is given. A high surrogate is
-    // not split from its pair at the cut.
+    // not split from its pair at the cut, unless the cut keeps only that one char.
     static string Compose(string payload, long windowStart, string windowText, long total, long offset, int want, string? notice) {
         var windowEnd = windowStart + windowText.Length;
         var end = SliceEnd(offset, want, total);
@@ -338,10 +338,10 @@ sealed class TextCache {
         if (offset < windowStart || end < offset) return payload;
         var start = (int)(offset - windowStart);
         var length = (int)(end - offset);
-        // Example: if the last char of the slice is a high surrogate, the slice ends one char
-        // early, and next_offset then points at that surrogate so the pair arrives whole in the
-        // next page.
-        if (end < total && length > 0 && char.IsHighSurrogate(windowText[start + length - 1])) {
+        // Example: if the last char of a slice of two or more chars is a high surrogate, the slice
+        // ends one char early, and next_offset then points at that surrogate so the pair arrives
+        // whole in the next page. A one-char slice keeps it, so paging always moves on.
+        if (end < total && length > 1 && char.IsHighSurrogate(windowText[start + length - 1])) {
             length--;
             end--;
         }

@@ -629,10 +629,10 @@ internal sealed class BigHwpConverter : IConverter
                 }
                 _lastAccess = DateTime.UtcNow;
 
-                // There are three outcomes. A laid-out page is rendered; a page past the end of a
-                // finished layout is OUT_OF_RANGE; anything else is still being computed and
-                // returns PENDING.
-                if (pageIndex < _pagesDone)
+                // There are three outcomes. A laid-out page is rendered; a negative index or a page
+                // past the end of a finished layout is OUT_OF_RANGE; anything else is still being
+                // computed and returns PENDING.
+                if (pageIndex >= 0 && pageIndex < _pagesDone)
                 {
                     int rc = RenderScaledPageToFile(_cachedDoc, pageIndex, args.OutputPath, isJpg, args.JpegQuality, args.Resolution, out var flags);
                     if (rc != 0) { result = ServerJobResult.Fail("RENDER_FAIL", "HWP 렌더링 실패 (" + BigHwpNative.ErrorCodeToString(rc) + ")"); return false; }
@@ -647,10 +647,11 @@ internal sealed class BigHwpConverter : IConverter
                     result.Layout = LayoutStateLocked(pageFlags, ChangedPagesLocked(0, null));
                     result.RenderFlags = flags;
                 }
-                else if (!_stepping)
+                else if (!_stepping || pageIndex < 0)
                 {
-                    // Reached only after layout is finished, so _pagesDone is the real page count;
-                    // for example, index 10 in a 10-page document fails here.
+                    // Apart from a negative index, reached only after layout is finished, so
+                    // _pagesDone is the real page count; for example, index 10 in a 10-page
+                    // document fails here.
                     result = ServerJobResult.Fail("OUT_OF_RANGE", $"페이지 인덱스 범위 초과: {pageIndex} (총 {_pagesDone} 페이지)");
                     result.Layout = LayoutStateLocked(0, ChangedPagesLocked(0, null));
                 }

@@ -290,6 +290,8 @@ internal static class BigHwpNative
         ERROR_PAGE_RANGE => "페이지 범위 초과",
         ERROR_BUSY => "처리 중",
         ERROR_IO_FAIL => "I/O 오류",
+        ERROR_BUFFER_TOO_SMALL => "버퍼 부족",
+        ERROR_NO_RESULTS => "결과 없음",
         ERROR_OOM => "메모리 부족",
         ERROR_CANCELLED => "취소됨",
         _ => $"알 수 없는 오류 ({code})"

@@ -123,7 +123,7 @@ internal sealed class PdfBuilder : IDisposable
             // until GC.KeepAlive below.
             var ok = Native.FPDFImageObj_LoadJpegFileInline(new[] { page }, 1, img, ref fa);
             GC.KeepAlive(getter);
-            if (ok == 0) throw new InvalidOperationException("pdfium: JPEG 를 넣지 못했다");
+            if (ok == 0) { Native.FPDFPageObj_Destroy(img); throw new InvalidOperationException("pdfium: JPEG 를 넣지 못했다"); }
 
             // An image object spans a unit square, so this matrix stretches it to wPt × hPt from
             // the origin and fills the page whatever the image's own aspect ratio.
@@ -208,6 +208,7 @@ internal sealed class PdfBuilder : IDisposable
         [DllImport(PDFIUM, CallingConvention = CallingConvention.Cdecl)] public static extern void FPDFPage_SetCropBox(nint page, float left, float bottom, float right, float top);
         [DllImport(PDFIUM, CallingConvention = CallingConvention.Cdecl)] public static extern nint FPDFPage_New(nint document, int pageIndex, double width, double height);
         [DllImport(PDFIUM, CallingConvention = CallingConvention.Cdecl)] public static extern nint FPDFPageObj_NewImageObj(nint document);
+        [DllImport(PDFIUM, CallingConvention = CallingConvention.Cdecl)] public static extern void FPDFPageObj_Destroy(nint pageObj);
         [DllImport(PDFIUM, CallingConvention = CallingConvention.Cdecl)] public static extern int FPDFImageObj_LoadJpegFileInline(nint[] pages, int count, nint imageObject, ref PdfiumNative.FPDF_FILEACCESS fileAccess);
         [DllImport(PDFIUM, CallingConvention = CallingConvention.Cdecl)] public static extern int FPDFImageObj_SetMatrix(nint imageObject, double a, double b, double c, double d, double e, double f);
         [DllImport(PDFIUM, CallingConvention = CallingConvention.Cdecl)] public static extern void FPDFPage_InsertObject(nint page, nint pageObj);

@@ -111,9 +111,9 @@ namespace BigConvWorker.Converters
                     // RTF is tested before the JSON rule because both begin with an opening brace.
                     if (read >= 5 && span[0] == '{' && span[1] == '\\' && span[2] == 'r' && span[3] == 't' && span[4] == 'f')
                         return DetectedFormat.Rtf;
-                    // Needs at least 8 bytes and a brace followed by a backslash, tab, newline or
+                    // Needs at least 8 bytes and a brace followed by a double quote, tab, newline or
                     // space. A brace followed by any other byte goes on to the later checks.
-                    if (read >= 8 && span[0] == '{' && (span[1] == '\\' || span[1] == '\t' || span[1] == '\n' || span[1] == ' '))
+                    if (read >= 8 && span[0] == '{' && (span[1] == '"' || span[1] == '\t' || span[1] == '\n' || span[1] == ' '))
                         return DetectedFormat.Json;
 
                     // BOM 처리(UTF-8 / UTF-16)
