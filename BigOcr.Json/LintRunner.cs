@@ -71,7 +71,7 @@ public static class LintRunner
             return ExitClean;
         }
 
-        o.WriteLine("spec: docs\\plans\\BIGFIND_OCR_JSON_SPEC.md");
+        o.WriteLine("spec: " + ReadJsonLint.SpecPath);
         return ExitViolation;
     }
 

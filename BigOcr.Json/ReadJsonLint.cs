@@ -299,7 +299,7 @@ public static class ReadJsonLint
             }
             // Tables are optional: with no key the page is done. A key set to null counts as
             // present and fails the next check as tables=None.
-            if (!doc_Has(page, "tables")) continue;
+            if (!Has(page, "tables")) continue;
             if (Get(page, "tables") is not JsonArray tables) { s.Bad("P6", where, "tables=" + Repr(Get(page, "tables"))); continue; }
             for (var ti = 0; ti < tables.Count; ti++)
             {
@@ -369,7 +369,7 @@ public static class ReadJsonLint
                     {
                         // A duplicate origin gets a T6 finding here and, when its spans are valid,
                         // T7 findings from the overlap walk as well.
-                        if (origin.TryGetValue((r, c), out var first0)) s.Bad("T6", cwhere, "(" + r + "," + c + ") is already the origin of cells[" + first0 + "]");
+                        if (origin.TryGetValue((r, c), out var firstCell)) s.Bad("T6", cwhere, "(" + r + "," + c + ") is already the origin of cells[" + firstCell + "]");
                         else origin[(r, c)] = ci;
                         if (rs is long R && cs is long C)
                         {
@@ -457,7 +457,7 @@ public static class ReadJsonLint
     /// <summary>
     /// Checks for the key alone, so a key whose value is JSON null still counts as present.
     /// </summary>
-    private static bool doc_Has(JsonObject o, string key) => o.ContainsKey(key);
+    private static bool Has(JsonObject o, string key) => o.ContainsKey(key);
 
     /// <summary>T7 for every grid point of <paramref name="mine"/> that an earlier cell already
     /// covers, in row-major order, naming the first cell that covered it. Only the overlaps are
