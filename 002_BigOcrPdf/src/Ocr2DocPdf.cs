@@ -198,14 +198,14 @@ public static partial class Ocr2DocPdf
             for (int i = 0; i <= n; i++)
             {
                 if (raw[i] != null) continue;
-                int lo_i = i - 1;
-                while (lo_i >= 0 && raw[lo_i] == null) lo_i--;
-                int hi_i = i + 1;
-                while (hi_i <= n && raw[hi_i] == null) hi_i++;
-                if (lo_i >= 0 && hi_i <= n)
+                int before = i - 1;
+                while (before >= 0 && raw[before] == null) before--;
+                int after = i + 1;
+                while (after <= n && raw[after] == null) after++;
+                if (before >= 0 && after <= n)
                 {
-                    double step = (raw[hi_i]!.Value - raw[lo_i]!.Value) / (hi_i - lo_i);
-                    raw[i] = raw[lo_i]!.Value + step * (i - lo_i);
+                    double step = (raw[after]!.Value - raw[before]!.Value) / (after - before);
+                    raw[i] = raw[before]!.Value + step * (i - before);
                 }
             }
             var bounds = new double[n + 1];

@@ -8,6 +8,7 @@
  * finished PDF and return its extracted text, character rectangles and object counts, and
  * EveryPieceAppearsIn checks that text against the pieces.
  */
+using System.Runtime.InteropServices;
 using System.Text;
 using BigOcr.Json;
 using BigOcr.Table;
@@ -370,25 +371,25 @@ public static class Ocr2Pdf
         if (img == IntPtr.Zero) throw new InvalidOperationException("FPDFPageObj_NewImageObj 실패");
 
         // 바이트는 콜백이 불리는 동안만 핀으로 고정한다.
-        var pin = System.Runtime.InteropServices.GCHandle.Alloc(jpeg, System.Runtime.InteropServices.GCHandleType.Pinned);
+        var pin = GCHandle.Alloc(jpeg, GCHandleType.Pinned);
         // PDFium pulls the JPEG through this callback in blocks. A request that runs past the end
         // of the array returns 0, which PDFium takes as a read failure.
         PdfiumNative.FpdfGetBlockDelegate reader = (_, position, buf, size) =>
         {
             if (position + size > (uint)jpeg.Length) return 0;
-            System.Runtime.InteropServices.Marshal.Copy(jpeg, (int)position, buf, (int)size);
+            Marshal.Copy(jpeg, (int)position, buf, (int)size);
             return 1;
         };
         var fa = new PdfiumNative.FPDF_FILEACCESS
         {
             m_FileLen = (uint)jpeg.Length,
-            m_GetBlock = System.Runtime.InteropServices.Marshal.GetFunctionPointerForDelegate(reader),
+            m_GetBlock = Marshal.GetFunctionPointerForDelegate(reader),
             m_Param = IntPtr.Zero
         };
-        var faPtr = System.Runtime.InteropServices.Marshal.AllocHGlobal(System.Runtime.InteropServices.Marshal.SizeOf<PdfiumNative.FPDF_FILEACCESS>());
+        var faPtr = Marshal.AllocHGlobal(Marshal.SizeOf<PdfiumNative.FPDF_FILEACCESS>());
         try
         {
-            System.Runtime.InteropServices.Marshal.StructureToPtr(fa, faPtr, false);
+            Marshal.StructureToPtr(fa, faPtr, false);
             // Passing no pages and a count of 0 loads the data into only this image object,
             // without refreshing any page.
             if (PdfiumNative.FPDFImageObj_LoadJpegFileInline(IntPtr.Zero, 0, img, faPtr) == 0)
@@ -399,7 +400,7 @@ public static class Ocr2Pdf
         }
         finally
         {
-            System.Runtime.InteropServices.Marshal.FreeHGlobal(faPtr);
+            Marshal.FreeHGlobal(faPtr);
             if (pin.IsAllocated) pin.Free();
             // Keeps the delegate reachable until the native load has returned, because the
             // function pointer in the struct does not keep the delegate alive on its own.
@@ -476,7 +477,7 @@ public static class Ocr2Pdf
         // only.
         var font = LoadFont(doc, o, pieces, out var metrics);
         if (font == IntPtr.Zero) throw new InvalidOperationException("폰트를 못 실었습니다");
-        var rm = o.VisibleText ? TextRenderModeFill : TextRenderModeInvisible;
+        var renderMode = o.VisibleText ? TextRenderModeFill : TextRenderModeInvisible;
         // Counts only the pieces actually inserted. Empty pieces are skipped.
         var n = 0;
         try
@@ -498,16 +499,16 @@ public static class Ocr2Pdf
                 {
                     var grownPt = p.Box.W * pageW; // 줄의 늘어난 폭
                     // 검출기가 부풀린 상자라면 부풀리기 전의 높이로 되돌린다.
-                    var widthPt = UnclippedHeight(grownPt, hPt, o.DetUnclipRatio);
+                    var heightPt = UnclippedHeight(grownPt, hPt, o.DetUnclipRatio);
                     // 그림에서 읽은 글자 높이가 더 크면 그쪽을 쓴다.
-                    if (ink is not null && InkScan.HeightIn(ink, p.Box) is { } inkFrac && inkFrac * pageH > widthPt)
-                        widthPt = inkFrac * pageH;
+                    if (ink is not null && InkScan.HeightIn(ink, p.Box) is { } inkFrac && inkFrac * pageH > heightPt)
+                        heightPt = inkFrac * pageH;
                     if (metrics is not null && metrics.InkEm(p.Text, out var iTop, out var iBottom) && iTop - iBottom > 0.05)
                     {
                         // Scales so that the ink span of this text, from its top to its bottom in
                         // em, fills the chosen height. For example, with a height of 18 pt and ink
                         // from −0.2 to 0.7 em, the size is 18 / 0.9 = 20.
-                        size = (float)Math.Max(1.0, widthPt / (iTop - iBottom));
+                        size = (float)Math.Max(1.0, heightPt / (iTop - iBottom));
                         var fit = HorizontalScale(p, metrics, size, pageW, o);
                         // A fit below 1 means the text would run wider than its box, so the size
                         // is reduced. A fit above 1 is ignored so the text never grows past its
@@ -516,8 +517,8 @@ public static class Ocr2Pdf
                         // Moves the baseline so the ink sits centred in the box. With hPt = 20,
                         // size = 20 and ink from −0.2 to 0.7, the offset is (20 − 18) / 2 + 4 = 5
                         // pt, so the ink runs from 1 pt to 19 pt above the box bottom.
-                        var rm2 = (hPt - (iTop - iBottom) * size) / 2 - iBottom * size;
-                        y += rm2;
+                        var baselineShift = (hPt - (iTop - iBottom) * size) / 2 - iBottom * size;
+                        y += baselineShift;
                     }
                     else
                     {
@@ -535,7 +536,7 @@ public static class Ocr2Pdf
                 // failure leaves no half-made object on the page. Pieces inserted earlier stay on
                 // the page.
                 var ok = PdfiumNative.FPDFText_SetText(obj, p.Text) != 0;
-                ok &= PdfiumNative.FPDFTextObj_SetTextRenderMode(obj, rm) != 0;
+                ok &= PdfiumNative.FPDFTextObj_SetTextRenderMode(obj, renderMode) != 0;
                 if (o.VisibleText) ok &= PdfiumNative.FPDFPageObj_SetFillColor(obj, 0, 0, 0, 255) != 0;
                 if (!ok) { PdfiumNative.FPDFPageObj_Destroy(obj); throw new InvalidOperationException("텍스트/렌더모드 설정 실패"); }
                 // 변환: [수평비율, 0, 0, 세로비율, x, y]
@@ -564,7 +565,7 @@ public static class Ocr2Pdf
         if (missing.Count == 0) return;
 
         missing.Sort();
-        var sb = new System.Text.StringBuilder();
+        var sb = new StringBuilder();
         // At most 12 are listed, in code point order. Each is shown as the character followed by
         // its code point in hex, with at least four digits. More than 12 adds an ellipsis, and the
         // count in the note still gives the full total.
@@ -636,27 +637,27 @@ public static class Ocr2Pdf
         {
             if (size == 0) return 1;
             var buf = new byte[size];
-            System.Runtime.InteropServices.Marshal.Copy(pData, buf, 0, (int)size);
+            Marshal.Copy(pData, buf, 0, (int)size);
             fs.Write(buf, 0, buf.Length);
             return 1;
         };
         var fw = new PdfiumNative.FPDF_FILEWRITE
         {
             version = 1,
-            WriteBlock = System.Runtime.InteropServices.Marshal.GetFunctionPointerForDelegate(write)
+            WriteBlock = Marshal.GetFunctionPointerForDelegate(write)
         };
-        var fwPtr = System.Runtime.InteropServices.Marshal.AllocHGlobal(System.Runtime.InteropServices.Marshal.SizeOf<PdfiumNative.FPDF_FILEWRITE>());
+        var fwPtr = Marshal.AllocHGlobal(Marshal.SizeOf<PdfiumNative.FPDF_FILEWRITE>());
         try
         {
-            System.Runtime.InteropServices.Marshal.StructureToPtr(fw, fwPtr, false);
+            Marshal.StructureToPtr(fw, fwPtr, false);
             if (PdfiumNative.FPDF_SaveAsCopy(doc, fwPtr, 0) == 0) throw new InvalidOperationException("FPDF_SaveAsCopy 실패");
         }
         finally
         {
-            System.Runtime.InteropServices.Marshal.FreeHGlobal(fwPtr);
+            Marshal.FreeHGlobal(fwPtr);
             // Keeps the write delegate reachable until FPDF_SaveAsCopy has returned, for the same
             // reason as the reader in PlaceJpeg.
-            System.GC.KeepAlive(write);
+            GC.KeepAlive(write);
         }
     }
 
@@ -758,7 +759,7 @@ public static class Ocr2Pdf
                             var buf = new byte[(total + 1) * 2];
                             var got = PdfiumNative.FPDFText_GetText(text, 0, total, buf);
                             var len = Math.Max(0, got - 1);
-                            s = System.Text.Encoding.Unicode.GetString(buf, 0, len * 2);
+                            s = Encoding.Unicode.GetString(buf, 0, len * 2);
                         }
                         var rects = new List<(double, double, double, double)>();
                         if (total > 0)

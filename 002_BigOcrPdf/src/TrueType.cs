@@ -582,27 +582,27 @@ public static class TrueType
         ms.Write(head, 0, dirEnd);
 
         int pos = dirEnd;
-        var em = new List<(int Index, uint Offset, uint Length, uint Sum)>();
+        var records = new List<(int Index, uint Offset, uint Length, uint Sum)>();
 
         foreach (var (tag, data) in tables)
         {
             // The checksum is taken over the unpadded data; CheckSum zero-fills a partial last
             // word, which gives the same sum as the padded bytes.
-            em.Add((0, (uint)pos, (uint)data.Length, CheckSum(data)));
+            records.Add((0, (uint)pos, (uint)data.Length, CheckSum(data)));
             ms.Write(data, 0, data.Length);
             pos += data.Length;
             while (pos % 4 != 0) { ms.WriteByte(0); pos++; }
         }
 
         var bytes = ms.ToArray();
-        // em and tables share the same order, so record i describes table i.
+        // records and tables share the same order, so record i describes table i.
         for (int i = 0; i < n; i++)
         {
             int at = 12 + i * 16;
             Array.Copy(Encoding.ASCII.GetBytes(tables[i].Tag), 0, bytes, at, 4);
-            Write32(bytes, at + 4, em[i].Sum);
-            Write32(bytes, at + 8, em[i].Offset);
-            Write32(bytes, at + 12, em[i].Length);
+            Write32(bytes, at + 4, records[i].Sum);
+            Write32(bytes, at + 8, records[i].Offset);
+            Write32(bytes, at + 12, records[i].Length);
         }
         return bytes;
     }
