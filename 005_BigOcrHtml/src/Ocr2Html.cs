@@ -13,7 +13,7 @@ using BigOcr.Table;
 namespace BigOcr.Html;
 
 /// <summary>
-/// Serializes <c>ocr.read.v1</c> tables to HTML. Resolves spans
+/// Serializes <c>bigocr-json-v1</c> tables to HTML. Resolves spans
 /// through <see cref="TableModel"/>; escapes every emitted string.
 /// </summary>
 public static class Ocr2Html
