@@ -224,16 +224,16 @@ public static class Png
 
             for (var x = 0; x < width; x++)
             {
-                var at2 = x * channels;
+                var pixelAt = x * channels;
                 // With alpha, the alpha sample is the last one in the pixel. Without it, alpha is
                 // 255, so only brightness decides.
-                var alpha = channels is 2 or 4 ? cur[at2 + channels - 1] : 255;
+                var alpha = channels is 2 or 4 ? cur[pixelAt + channels - 1] : 255;
                 // Gray formats pass their single sample as all three colours. IsInk weights the
                 // colours into a brightness: pure red (255, 0, 0) gives 76, which is below 160 and
                 // so counts as ink, while white gives 255.
                 dark[y * width + x] = channels <= 2
-                    ? IsInk(cur[at2], cur[at2], cur[at2], alpha)
-                    : IsInk(cur[at2], cur[at2 + 1], cur[at2 + 2], alpha);
+                    ? IsInk(cur[pixelAt], cur[pixelAt], cur[pixelAt], alpha)
+                    : IsInk(cur[pixelAt], cur[pixelAt + 1], cur[pixelAt + 2], alpha);
             }
 
             (prev, cur) = (cur, prev);

@@ -91,8 +91,8 @@ public static class TableModel
 
             // Spans under 1 count as 1, and ends are clipped to the table. In a 2-row table, a
             // cell at row 1 with RowSpan 5 gives rEnd = min(2, 6) = 2, so it covers only row 1.
-            var rEnd = System.Math.Min(rows, cell.R + System.Math.Max(1, cell.RowSpan));
-            var cEnd = System.Math.Min(cols, cell.C + System.Math.Max(1, cell.ColSpan));
+            var rEnd = Math.Min(rows, cell.R + Math.Max(1, cell.RowSpan));
+            var cEnd = Math.Min(cols, cell.C + Math.Max(1, cell.ColSpan));
             slot[cell.R, cell.C] = Slot.Origin;
             origin[cell.R, cell.C] = cell;
             for (var r = cell.R; r < rEnd; r++)
