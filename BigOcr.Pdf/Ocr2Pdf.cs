@@ -186,7 +186,7 @@ public static class Ocr2Pdf
         return pieces;
     }
 
-    /// <summary>판정 모드(G3): 주어진 위치에 텍스트를 얹은 PDF 조각을 만든다.</summary>
+    /// <summary>판정 모드: 주어진 위치에 텍스트를 얹은 PDF 조각을 만든다.</summary>
     public static void WriteSpike(string outPdf, double pageWidth, double pageHeight, IReadOnlyList<Piece> pieces,
         TextLayerOptions? options = null)
     {
