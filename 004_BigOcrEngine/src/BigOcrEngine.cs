@@ -16,7 +16,7 @@ using BigOcr.Txt;
 
 namespace BigOcr.Engine;
 
-/// <summary>GUI 랑 CLI 가 공용으로 쓰는 OCR 코어 (계획서 §3.3 E5)</summary>
+/// <summary>GUI 랑 CLI 가 공용으로 쓰는 OCR 코어</summary>
 public static class BigOcrEngine
 {
     public const string Version = "0.1.0-e0";
@@ -91,7 +91,7 @@ public static class BigOcrEngine
                 // A missing Korean TTF is only reported as a note; the PDF is still written.
                 var ttf = KoreanFont.Find(q.TtfPath);
                 if (ttf is null)
-                    q.OnNote?.Invoke("한글 TTF 가 번들에 없습니다(fonts\\NotoSansKR-Regular.ttf) — tools\\assets.ps1 로 자산을 들이거나, --ttf <폰트> 로 주거나, BIGOCR_TTF 를 세우십시오. 표준 14 폰트에는 한글 글리프가 없어 글자층이 ÿÿÿ 로 실립니다");
+                    q.OnNote?.Invoke(KoreanFont.WhyMissing);
 
                 // DocPdf differs from SearchablePdf by a visible text layer and the worker's
                 // unclip ratio; SearchablePdf passes 0.0.
@@ -178,7 +178,7 @@ public static class BigOcrEngine
         if (kind != Ocr2Pdf.SourceKind.Jpeg)
             return ReadDocByPageLoop(q, worker);
 
-        // 판독 JSON(방침 v0.7 1.4): 판독기를 한 번 돌려 JSON 을 읽는다.
+        // 판독 JSON: 판독기를 한 번 돌려 JSON 을 읽는다.
         var dir = Path.GetTempPath();
         var stem = Path.Combine(dir, "bigocr-job-" + Guid.NewGuid().ToString("N"));
         var jsonOut = stem + ".json";
@@ -269,7 +269,7 @@ public static class BigOcrEngine
     private static string CarrierFor(OcrJobRequest q, out string? temp)
     {
         temp = null;
-        // Only Raster sources are re-encoded. Other sources go to the writer as they are, with
+        // Only Unsupported sources are re-encoded. PDF and JPEG go to the writer as they are, with
         // temp left null.
         if (Ocr2Pdf.KindOf(q.SourcePath) != Ocr2Pdf.SourceKind.Unsupported)
             return q.SourcePath;

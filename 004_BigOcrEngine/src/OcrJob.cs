@@ -4,7 +4,7 @@
  */
 namespace BigOcr.Engine;
 
-/// <summary>잡 하나의 요청 (계획서 §3.3 E5 — GUI 와 CLI 가 같은 객체를 보낸다)</summary>
+/// <summary>잡 하나의 요청 (GUI 와 CLI 가 같은 객체를 보낸다)</summary>
 public sealed class OcrJobRequest
 {
     public required OcrJobKind Kind { get; init; }

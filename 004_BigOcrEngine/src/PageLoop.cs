@@ -171,14 +171,14 @@ public static class PageLoop
             // Lint violations never stop the loop. They go into the outcome, and only the first
             // five are logged.
             var violations = ReadJsonLint.CheckFile(jsonOut).Select(v => v.ToString()).ToList();
-            var bin = ReadJson.Load(jsonOut);
-            first ??= bin;
+            var pageRead = ReadJson.Load(jsonOut);
+            first ??= pageRead;
 
             // Each worker run reads one image, so only the JSON's first page is taken. A missing
             // TXT counts as empty text for the line check.
-            var page = bin.Pages[0];
+            var page = pageRead.Pages[0];
             var plain = File.Exists(plainOut) ? File.ReadAllText(plainOut) : "";
-            var linesAppear = Ocr2Txt.EveryLineAppearsIn(bin, plain, out missingLine);
+            var linesAppear = Ocr2Txt.EveryLineAppearsIn(pageRead, plain, out missingLine);
 
             // 표 검출: 판독·글자 재료는 그대로고 격자만 붙인다. 격자를 못 찾으면 아무 것도 짓지 않고,
             // 검출기가 넘어져도 ⛔판독·글자층·쉬운 TXT 는 그대로 낸다.

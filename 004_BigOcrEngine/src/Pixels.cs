@@ -18,9 +18,9 @@ public static class Pixels
     /// <summary>pdfium 이 채운 BGRA 래스터로 비트맵을 만든다.</summary>
     public static Bitmap FromRaster(PageRaster r)
     {
-        var bmp = new Bitmap(r.Width, r.Height, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+        var bmp = new Bitmap(r.Width, r.Height, PixelFormat.Format32bppArgb);
         var d = bmp.LockBits(new Rectangle(0, 0, r.Width, r.Height),
-            System.Drawing.Imaging.ImageLockMode.WriteOnly, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+            ImageLockMode.WriteOnly, PixelFormat.Format32bppArgb);
         try
         {
             // Rows are copied one at a time because the bitmap's stride and the raster's stride
@@ -49,11 +49,11 @@ public static class Pixels
     public static Png.Ink InkOf(Bitmap bmp)
     {
         int w = bmp.Width, h = bmp.Height;
-        bool[] l = new bool[w * h];
+        bool[] dark = new bool[w * h];
         byte[] row = new byte[w * 4];
         var d = bmp.LockBits(new Rectangle(0, 0, w, h),
-            System.Drawing.Imaging.ImageLockMode.ReadOnly,
-            System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+            ImageLockMode.ReadOnly,
+            PixelFormat.Format32bppArgb);
         try
         {
             for (int y = 0; y < h; y++)
@@ -66,12 +66,12 @@ public static class Pixels
                     // 32bpp ARGB memory stores each pixel as blue, green, red, alpha, so red,
                     // green, blue and alpha are passed in that order; pixel x=3 starts at byte 12.
                     int i = x * 4;
-                    l[off + x] = Png.IsInk(row[i + 2], row[i + 1], row[i], row[i + 3]);
+                    dark[off + x] = Png.IsInk(row[i + 2], row[i + 1], row[i], row[i + 3]);
                 }
             }
         }
         finally { bmp.UnlockBits(d); }
-        return Png.Ink.FromDark(w, h, l);
+        return Png.Ink.FromDark(w, h, dark);
     }
 
     /// <summary>비트맵을 JPEG 로 저장한다 — dpi 가 주어지면 해상도를 적어 둔다.</summary>
