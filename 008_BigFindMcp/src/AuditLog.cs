@@ -22,16 +22,16 @@ internal sealed class AuditLog
     /// <summary>
     /// 16 MiB, or 16,777,216 bytes, per file when the environment sets no valid cap.
     /// </summary>
-    private const long kDefaultMaxBytes = 16L * 1024 * 1024;
+    private const long DefaultMaxBytes = 16L * 1024 * 1024;
     /// <summary>
     /// A smaller configured value is not raised to this floor; it falls back to the default.
     /// </summary>
-    private const long kMinMaxBytes = 4096;
+    private const long MinMaxBytes = 4096;
     /// <summary>
     /// Highest part number Resolve will hand out; it is also the file every line goes to once all
     /// lower parts are full.
     /// </summary>
-    private const int kMaxParts = 9999;
+    private const int MaxParts = 9999;
 
     private readonly string _dir;
     private readonly long _maxBytes;
@@ -130,7 +130,7 @@ internal sealed class AuditLog
             _day = today;
             _part = 1;
         }
-        while (_part < kMaxParts)
+        while (_part < MaxParts)
         {
             var candidate = FileFor(_day, _part);
             var info = new FileInfo(candidate);
@@ -145,7 +145,7 @@ internal sealed class AuditLog
             _part++;
         }
         // 9999 parts of one day: unheard of, but never lose a line - keep appending to the last part.
-        _path = FileFor(_day, kMaxParts);
+        _path = FileFor(_day, MaxParts);
         return _path;
     }
 
@@ -175,15 +175,15 @@ internal sealed class AuditLog
     private static string Today() => DateTimeOffset.Now.ToString("yyyy-MM-dd");
 
     // BFMCP_AUDIT_MAX_BYTES, for a deployment that wants its day's files smaller or larger: bytes, at
-    // least kMinMaxBytes; anything else falls back to the default.
+    // least MinMaxBytes; anything else falls back to the default.
     private static long MaxBytesFromEnvironment()
     {
         var raw = Environment.GetEnvironmentVariable("BFMCP_AUDIT_MAX_BYTES");
         // The value is trimmed before parsing, so " 8192 " gives 8192. Text that is not a number,
         // such as "abc", and values below the floor, such as "1000", give 16 MiB.
-        return !string.IsNullOrWhiteSpace(raw) && long.TryParse(raw.Trim(), out var bytes) && bytes >= kMinMaxBytes
+        return !string.IsNullOrWhiteSpace(raw) && long.TryParse(raw.Trim(), out var bytes) && bytes >= MinMaxBytes
             ? bytes
-            : kDefaultMaxBytes;
+            : DefaultMaxBytes;
     }
 
     private static string Flatten(string? s)

@@ -18,10 +18,10 @@ internal sealed class ServerSettings
     /// Both the initial value of TimeoutSeconds and the value FromCommandLine keeps when --timeout
     /// is missing or out of range.
     /// </summary>
-    public const int kDefaultTimeoutSeconds = 90;
+    public const int DefaultTimeoutSeconds = 90;
 
     /// <summary>Folder levels to climb from the running directory when hunting for a tool.</summary>
-    private const int kSearchDepth = 8;
+    private const int SearchDepth = 8;
 
     /// <summary>bfresolve.exe. Null when no form of it was found - <see cref="ResolverFound"/> says.</summary>
     public string? ResolverPath { get; private init; }
@@ -35,7 +35,7 @@ internal sealed class ServerSettings
     /// <summary>BigFind.exe. Null when neither the command line nor the environment names it.</summary>
     public string? AppPath { get; private init; }
 
-    public int TimeoutSeconds { get; private init; } = kDefaultTimeoutSeconds;
+    public int TimeoutSeconds { get; private init; } = DefaultTimeoutSeconds;
 
     public bool SelfCheck { get; private init; }
 
@@ -57,7 +57,7 @@ internal sealed class ServerSettings
     public static ServerSettings FromCommandLine(string[] args)
     {
         string? resolver = null, db = null, app = null;
-        var timeout = kDefaultTimeoutSeconds;
+        var timeout = DefaultTimeoutSeconds;
         var selfCheck = false;
 
         for (var i = 0; i < args.Length; i++)
@@ -152,7 +152,7 @@ internal sealed class ServerSettings
         // returns null, so it yields at most sixteen paths; from C:\a\b\ it ends with
         // C:\bfresolve.exe and C:\tools\bfresolve.exe.
         var directory = Path.TrimEndingDirectorySeparator(AppContext.BaseDirectory);
-        for (var up = 0; up < kSearchDepth && !string.IsNullOrEmpty(directory); up++)
+        for (var up = 0; up < SearchDepth && !string.IsNullOrEmpty(directory); up++)
         {
             // Being an iterator, it probes lazily, and FromCommandLine stops pulling candidates at
             // the first one that exists.

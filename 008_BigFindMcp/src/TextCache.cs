@@ -47,7 +47,7 @@ sealed class TextCache {
     /// Written into every composed answer that still has more text, next to the recomputed
     /// next_offset.
     /// </summary>
-    const string kContinueWith = "call get_document_text again with this path and offset = next_offset";
+    const string ContinueWith = "call get_document_text again with this path and offset = next_offset";
 
     /// <summary>
     /// The single kept document; a new Store replaces it and Live sets it to null when it goes
@@ -360,7 +360,7 @@ sealed class TextCache {
                         writer.WriteBoolean("has_more", end < total);
                         if (end < total) {
                             writer.WriteNumber("next_offset", end);
-                            writer.WriteString("continue_with", kContinueWith);
+                            writer.WriteString("continue_with", ContinueWith);
                         }
                         break;
                     case "cache_state":
