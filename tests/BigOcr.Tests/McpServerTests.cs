@@ -10,7 +10,7 @@ public sealed class McpHarness : IAsyncDisposable
 {
     public static readonly string Root = FindRoot();
     public static readonly string Config = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar)).Parent!.Name;
-    public static string Server => Path.Combine(Root, "008_BigFindMcp", "bin", Config, "net10.0", "bigfind-mcp");
+    public static string Server => Path.Combine(Root, "BigFind.Mcp", "bin", Config, "net10.0", "bigfind-mcp");
     public static string Resolver => Path.Combine(Root, "stubs", "bfresolve", "bin", Config, "net10.0", "bfresolve");
 
     public string Docs { get; } = Samples.TempDir();
