@@ -135,9 +135,9 @@ internal static class AddressSpace
                     // The start is rounded up and the end rounded down to the 64KB allocation
                     // granularity. For example, base 0x12345000 with length 0x30000 gives
                     // 0x12350000 to 0x12370000, which is 0x20000 bytes.
-                    long s2 = (b + 0xFFFF) & ~(long)0xFFFF;
-                    long e2 = Math.Min(b + len, TwoGb) & ~(long)0xFFFF;
-                    if (e2 > s2) survivors.Add((s2, e2 - s2));
+                    long start = (b + 0xFFFF) & ~(long)0xFFFF;
+                    long end = Math.Min(b + len, TwoGb) & ~(long)0xFFFF;
+                    if (end > start) survivors.Add((start, end - start));
                 }
                 addr = b + len;
             }

@@ -7,6 +7,7 @@
  * The converters are static singletons shared by jobs and both ticks, so any state they hold
  * persists across jobs.
  */
+using System.Globalization;
 using BigConvWorker.Converters;
 
 namespace BigConvWorker;
@@ -60,12 +61,12 @@ internal static class Program
             // short-date pattern in system settings is replaced by the culture's default. The
             // Default properties cover threads created later, and the Current properties cover the
             // running thread.
-            var ci = new System.Globalization.CultureInfo(
-                System.Globalization.CultureInfo.CurrentCulture.Name, false);
-            System.Globalization.CultureInfo.DefaultThreadCurrentCulture = ci;
-            System.Globalization.CultureInfo.DefaultThreadCurrentUICulture = ci;
-            System.Globalization.CultureInfo.CurrentCulture = ci;
-            System.Globalization.CultureInfo.CurrentUICulture = ci;
+            var ci = new CultureInfo(
+                CultureInfo.CurrentCulture.Name, false);
+            CultureInfo.DefaultThreadCurrentCulture = ci;
+            CultureInfo.DefaultThreadCurrentUICulture = ci;
+            CultureInfo.CurrentCulture = ci;
+            CultureInfo.CurrentUICulture = ci;
             ServerLoop.EmitStderr(
                 $"culture: {ci.Name} userOverride=off ShortDate='{ci.DateTimeFormat.ShortDatePattern}' " +
                 $"LongDate='{ci.DateTimeFormat.LongDatePattern}'");
@@ -78,10 +79,10 @@ internal static class Program
         try
         {
             // 프로세스의 주소 공간 여유를 기록한다(시험용 예약이 설정돼 있으면 그 결과를).
-            string tvm = AddressSpace.ApplyTestReservation();
-            // tvm is null when the test variable is unset, so the log then falls back to plain
+            string reservation = AddressSpace.ApplyTestReservation();
+            // reservation is null when the test variable is unset, so the log then falls back to plain
             // figures.
-            ServerLoop.EmitStderr("worker: " + (tvm ?? AddressSpace.Describe()));
+            ServerLoop.EmitStderr("worker: " + (reservation ?? AddressSpace.Describe()));
         }
         catch (Exception ex)
         {

@@ -257,10 +257,9 @@ internal sealed class BigHwpConverter : IConverter
                 if (rc != 0) { result = ServerJobResult.Fail("LAYOUT_FAIL", "HWP 레이아웃 실패 (" + BigHwpNative.ErrorCodeToString(rc) + ")"); return false; }
 
                 int pageCount = BigHwpNative.BigHwp_GetPageCount(tempDoc);
-                int rc2;
-                rc2 = RenderScaledPageToFile(tempDoc, 0, args.OutputPath, isJpg, 90, args.Resolution, out var flags);
+                rc = RenderScaledPageToFile(tempDoc, 0, args.OutputPath, isJpg, 90, args.Resolution, out var flags);
                 
-                if (rc2 != 0) { result = ServerJobResult.Fail("RENDER_FAIL", "HWP 렌더링 실패 (" + BigHwpNative.ErrorCodeToString(rc2) + ")"); return false; }
+                if (rc != 0) { result = ServerJobResult.Fail("RENDER_FAIL", "HWP 렌더링 실패 (" + BigHwpNative.ErrorCodeToString(rc) + ")"); return false; }
                 if (!File.Exists(args.OutputPath)) { result = ServerJobResult.Fail("RENDER_FAIL", "렌더링 후 출력 파일이 없습니다: " + args.OutputPath); return false; }
 
                 result = ServerJobResult.Success(pageCount, new[] { args.OutputPath });
@@ -340,9 +339,9 @@ internal sealed class BigHwpConverter : IConverter
                 ServerLoop.EmitProgress(args, Stage.Render, 0, pageCount);
                 // The engine writes the file itself. After a zero return, a missing file is still
                 // reported as RENDER_FAIL.
-                int rc2 = BigHwpNative.BigHwp_RenderPdf(doc, args.OutputPath);
+                int renderRc = BigHwpNative.BigHwp_RenderPdf(doc, args.OutputPath);
                 _lastAccess = DateTime.UtcNow;
-                if (rc2 != 0) { result = ServerJobResult.Fail("RENDER_FAIL", "HWP→PDF 변환 실패 (" + BigHwpNative.ErrorCodeToString(rc2) + ")"); return false; }
+                if (renderRc != 0) { result = ServerJobResult.Fail("RENDER_FAIL", "HWP→PDF 변환 실패 (" + BigHwpNative.ErrorCodeToString(renderRc) + ")"); return false; }
                 if (!File.Exists(args.OutputPath)) { result = ServerJobResult.Fail("RENDER_FAIL", "PDF 생성 후 출력 파일이 없습니다: " + args.OutputPath); return false; }
                 result = ServerJobResult.Success(pageCount, new[] { args.OutputPath });
                 return true;
@@ -1139,8 +1138,8 @@ internal sealed class BigHwpConverter : IConverter
                 if (rc == -3) { result = ServerJobResult.Fail("ENCRYPTED", "암호화/DRM 문서입니다: " + Path.GetFileName(args.InputPath)); return false; }
                 if (rc != 0)  { result = ServerJobResult.Fail("LOAD_FAIL", $"HWP 로드 실패 ({BigHwpNative.ErrorCodeToString(rc)}): {Path.GetFileName(args.InputPath)} [{FileSignature.GetReasonTag(args.InputPath)}]"); return false; }
 
-                int rc2 = BigHwpNative.BigHwp_Export_ToText(tempDoc, args.OutputPath, null);
-                if (rc2 != 0) { result = ServerJobResult.Fail("INTERNAL_ERROR", "HWP 텍스트 추출 실패 (" + BigHwpNative.ErrorCodeToString(rc2) + ")"); return false; }
+                rc = BigHwpNative.BigHwp_Export_ToText(tempDoc, args.OutputPath, null);
+                if (rc != 0) { result = ServerJobResult.Fail("INTERNAL_ERROR", "HWP 텍스트 추출 실패 (" + BigHwpNative.ErrorCodeToString(rc) + ")"); return false; }
 
                 result = ServerJobResult.Success(0, new[] { args.OutputPath });
                 return true;

@@ -10,11 +10,6 @@ using System.Text;
 
 namespace BigConvWorker.Converters;
 
-// ==========================================
-// ファイル: csharp/bigconv-worker/src/BigConvWorker/Converters/DeepZoom.cs
-// 役割: Deep Zoom タイル生成
-// ==========================================
-
 /// <summary>
 /// Deep Zoom ライター
 /// </summary>

@@ -365,7 +365,6 @@ namespace BigConvWorker.Converters
             var cleaned = SanitizeNumberFormats(workbook);
             ServerLoop.EmitStderr($"excel: {tag} 의심 서식 {cleaned}개 General 치환");
 
-            var prev2 = CultureInfo.CurrentCulture;
             try
             {
                 stopwatch?.Restart();
@@ -375,7 +374,7 @@ namespace BigConvWorker.Converters
             }
             finally
             {
-                CultureInfo.CurrentCulture = prev2;
+                CultureInfo.CurrentCulture = prevCulture;
             }
         }
 

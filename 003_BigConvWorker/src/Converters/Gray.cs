@@ -4,11 +4,6 @@
  */
 namespace BigConvWorker.Converters;
 
-// ==========================================
-// ファイル: csharp/bigconv-worker/src/BigConvWorker/Converters/Gray.cs
-// 役割: グレー変換（BT.601）
-// ==========================================
-
 /// <summary>
 /// グレー変換ヘルパー
 /// </summary>

@@ -509,21 +509,21 @@ internal sealed class PdfiumConverter : IConverter
                                     }
 
                                     // 페이지 좌표 → 렌더링 좌표(1e5 정수 격자) → 0~1 정규화 좌상단
-                                    PdfiumNative.FPDF_PageToDevice(page, 0, 0, 100000, 100000, 0,
+                                    PdfiumNative.FPDF_PageToDevice(page, 0, 0, NormScale, NormScale, 0,
                                         uL, uT, out int dx1, out int dy1);
                                     // Mapping onto a 100000×100000 device area with rotation 0
                                     // flips y to a top-left origin. For a 600×800 page, the point
                                     // (150, 600) maps to (25000, 25000), which becomes 0.25 and
                                     // 0.25.
-                                    PdfiumNative.FPDF_PageToDevice(page, 0, 0, 100000, 100000, 0,
+                                    PdfiumNative.FPDF_PageToDevice(page, 0, 0, NormScale, NormScale, 0,
                                         uR, uB, out int dx2, out int dy2);
                                     // PDF top maps to the smaller device y, so Min and Abs put the
                                     // top-left corner and the size in order whichever corner comes
                                     // first. Device integers limit the precision to 0.00001.
-                                    double nx = Math.Min(dx1, dx2) / 100000.0;
-                                    double ny = Math.Min(dy1, dy2) / 100000.0;
-                                    double nw = Math.Abs(dx2 - dx1) / 100000.0;
-                                    double nh = Math.Abs(dy2 - dy1) / 100000.0;
+                                    double nx = Math.Min(dx1, dx2) / (double)NormScale;
+                                    double ny = Math.Min(dy1, dy2) / (double)NormScale;
+                                    double nw = Math.Abs(dx2 - dx1) / (double)NormScale;
+                                    double nh = Math.Abs(dy2 - dy1) / (double)NormScale;
                                     // The invariant culture keeps '.' as the decimal separator, so
                                     // the six-decimal output does not depend on the worker's
                                     // locale.
@@ -602,25 +602,25 @@ internal sealed class PdfiumConverter : IConverter
                     {
                         // HitCharSnap loads its pages from _cachedDocHandle, so it is only valid
                         // here, after the cache has been filled and while the lock is held.
-                        int i0 = HitCharSnap(fromIdx, args.FromX, args.FromY);      // 좌표 기준 글자 idx
-                        int i1 = HitCharSnap(toIdx, args.ToX, args.ToY);
-                        if (i0 >= 0 && i1 >= 0)
+                        int fromChar = HitCharSnap(fromIdx, args.FromX, args.FromY);      // 좌표 기준 글자 idx
+                        int toChar = HitCharSnap(toIdx, args.ToX, args.ToY);
+                        if (fromChar >= 0 && toChar >= 0)
                         {
                             // A drag that ran backwards is swapped so that the page loop and the
                             // character span run forwards. This covers an earlier end page, or an
                             // end character before the start character on the same page.
-                            if (fromIdx > toIdx || (fromIdx == toIdx && i0 > i1))
+                            if (fromIdx > toIdx || (fromIdx == toIdx && fromChar > toChar))
                             {                                                  // 드래그 뒤집힘 → 앞→뒤
-                                int tp = toIdx; toIdx = fromIdx; fromIdx = tp;
-                                int tc = i1; i1 = i0; i0 = tc;
+                                (fromIdx, toIdx) = (toIdx, fromIdx);
+                                (fromChar, toChar) = (toChar, fromChar);
                             }
                             for (int page = fromIdx; page <= toIdx && rectCount < MaxSearchResults; page++)
                             {
-                                IntPtr page2 = PdfiumNative.FPDF_LoadPage(_cachedDocHandle, page);
-                                if (page2 == IntPtr.Zero) continue;
+                                IntPtr pageHandle = PdfiumNative.FPDF_LoadPage(_cachedDocHandle, page);
+                                if (pageHandle == IntPtr.Zero) continue;
                                 try
                                 {
-                                    IntPtr textPage = PdfiumNative.FPDFText_LoadPage(page2);
+                                    IntPtr textPage = PdfiumNative.FPDFText_LoadPage(pageHandle);
                                     if (textPage == IntPtr.Zero) continue;
                                     try
                                     {
@@ -630,8 +630,8 @@ internal sealed class PdfiumConverter : IConverter
                                         // page ends at its snapped character, and pages in between
                                         // are taken whole. For example, page 2 char 10 to page 4
                                         // char 5 gives 10..last, then all of page 3, then 0..5.
-                                        int start = page == fromIdx ? i0 : 0;
-                                        int end = page == toIdx ? i1 : charsTotal - 1;
+                                        int start = page == fromIdx ? fromChar : 0;
+                                        int end = page == toIdx ? toChar : charsTotal - 1;
                                         if (start < 0) start = 0;
                                         // The clamping keeps the span inside this page's
                                         // characters. A page where the span ends up empty is
@@ -659,14 +659,14 @@ internal sealed class PdfiumConverter : IConverter
                                             if (PdfiumNative.FPDFText_GetRect(textPage, ri, out double rL,
                                                     out double rT, out double rR, out double rB) == 0)
                                                 continue;
-                                            PdfiumNative.FPDF_PageToDevice(page2, 0, 0, 100000, 100000, 0,
+                                            PdfiumNative.FPDF_PageToDevice(pageHandle, 0, 0, NormScale, NormScale, 0,
                                                 rL, rT, out int dx1, out int dy1);
-                                            PdfiumNative.FPDF_PageToDevice(page2, 0, 0, 100000, 100000, 0,
+                                            PdfiumNative.FPDF_PageToDevice(pageHandle, 0, 0, NormScale, NormScale, 0,
                                                 rR, rB, out int dx2, out int dy2);
-                                            double nx = Math.Min(dx1, dx2) / 100000.0;
-                                            double ny = Math.Min(dy1, dy2) / 100000.0;
-                                            double nw = Math.Abs(dx2 - dx1) / 100000.0;
-                                            double nh = Math.Abs(dy2 - dy1) / 100000.0;
+                                            double nx = Math.Min(dx1, dx2) / (double)NormScale;
+                                            double ny = Math.Min(dy1, dy2) / (double)NormScale;
+                                            double nw = Math.Abs(dx2 - dx1) / (double)NormScale;
+                                            double nh = Math.Abs(dy2 - dy1) / (double)NormScale;
                                             rects.AppendLine(string.Create(System.Globalization.CultureInfo.InvariantCulture,
                                                 $"{page} {nx:F6} {ny:F6} {nw:F6} {nh:F6}"));
                                             rectCount++;
@@ -674,7 +674,7 @@ internal sealed class PdfiumConverter : IConverter
                                     }
                                     finally { PdfiumNative.FPDFText_ClosePage(textPage); }
                                 }
-                                finally { PdfiumNative.FPDF_ClosePage(page2); }
+                                finally { PdfiumNative.FPDF_ClosePage(pageHandle); }
                             }
                         }
                     }
@@ -727,7 +727,7 @@ internal sealed class PdfiumConverter : IConverter
                 double tol = Math.Max(2.0, Math.Max(pageW, pageH) * 0.015);  // 긴 변의 1.5% (최소 2)
                 // The 0..1 input is scaled onto the same 100000-unit grid that CharAtDevice maps
                 // back to page coordinates.
-                double devX = nxf * 100000f, devY = nyf * 100000f;           // 정규 장치 격자
+                double devX = nxf * NormScale, devY = nyf * NormScale;           // 정규 장치 격자
 
                 int hit = CharAtDevice(page, textPage, devX, devY, tol);
                 if (hit >= 0) return hit;
@@ -741,10 +741,10 @@ internal sealed class PdfiumConverter : IConverter
                 // is at y ≈ 1666.7, and column 0 is at x = 2500.
                 for (int ry = 0; ry < 30; ry++)
                 {
-                    double by = (ry + 0.5) / 30.0 * 100000.0;
+                    double by = (ry + 0.5) / 30.0 * (double)NormScale;
                     for (int rx = 0; rx < 20; rx++)
                     {
-                        double bx = (rx + 0.5) / 20.0 * 100000.0;
+                        double bx = (rx + 0.5) / 20.0 * (double)NormScale;
                         int c = CharAtDevice(page, textPage, bx, by, step);
                         if (c >= 0)
                         {
@@ -768,7 +768,7 @@ internal sealed class PdfiumConverter : IConverter
     {
         // The device coordinates are truncated to int. A failed mapping back to page space is
         // reported as -1.
-        if (PdfiumNative.FPDF_DeviceToPage(page, 0, 0, 100000, 100000, 0,
+        if (PdfiumNative.FPDF_DeviceToPage(page, 0, 0, NormScale, NormScale, 0,
                 (int)devX, (int)devY, out double px, out double py) == 0) return -1;
         // This returns a negative value when no character lies within the tolerance. Callers treat
         // anything below 0 as no hit.

@@ -13,11 +13,6 @@ using System.Runtime.InteropServices;
 
 namespace BigConvWorker.Converters;
 
-// ==========================================
-// ファイル: csharp/bigconv-worker/src/BigConvWorker/Converters/Pixels.cs
-// 役割: ピクセルバッファ処理（抽出・保存）
-// ==========================================
-
 /// <summary>
 /// PNG↔ピクセルバッファ変換ヘルパー
 /// </summary>
