@@ -246,9 +246,9 @@ internal sealed class BigHwpConverter : IConverter
 
                 // 다른 문서면 임시로 열어 첫 쪽만 그린다(붙잡지 않음)
                 int rc = BigHwpNative.BigHwp_LoadDocument(args.InputPath, out tempDoc);
-                // A loader return of -3 is reported as ENCRYPTED; any other nonzero code becomes
+                // A loader return of ERROR_ENCRYPTED is reported as ENCRYPTED; any other nonzero code becomes
                 // LOAD_FAIL with the file name and a reason tag from FileSignature.
-                if (rc == -3) { result = ServerJobResult.Fail("ENCRYPTED", "암호화/DRM 문서입니다: " + Path.GetFileName(args.InputPath)); return false; }
+                if (rc == BigHwpNative.ERROR_ENCRYPTED) { result = ServerJobResult.Fail("ENCRYPTED", "암호화/DRM 문서입니다: " + Path.GetFileName(args.InputPath)); return false; }
                 if (rc != 0)  { result = ServerJobResult.Fail("LOAD_FAIL", $"HWP 로드 실패 ({BigHwpNative.ErrorCodeToString(rc)}): {Path.GetFileName(args.InputPath)} [{FileSignature.GetReasonTag(args.InputPath)}]"); return false; }
 
                 // The layout uses the fixed base DPI, so it does not depend on args.Resolution;
@@ -321,7 +321,7 @@ internal sealed class BigHwpConverter : IConverter
                     ServerLoop.EmitProgress(args, Stage.Load, 0, 0);
                     FileStamp before = HeldFile.Before(args.InputPath);
                     int rc = BigHwpNative.BigHwp_LoadDocument(args.InputPath, out tempDoc);
-                    if (rc == -3) { result = ServerJobResult.Fail("ENCRYPTED", "암호화/DRM 문서입니다: " + Path.GetFileName(args.InputPath)); return false; }
+                    if (rc == BigHwpNative.ERROR_ENCRYPTED) { result = ServerJobResult.Fail("ENCRYPTED", "암호화/DRM 문서입니다: " + Path.GetFileName(args.InputPath)); return false; }
                     if (rc != 0)  { result = ServerJobResult.Fail("LOAD_FAIL", $"HWP 로드 실패 ({BigHwpNative.ErrorCodeToString(rc)}): {Path.GetFileName(args.InputPath)} [{FileSignature.GetReasonTag(args.InputPath)}]"); return false; }
                     ServerLoop.EmitProgress(args, Stage.Analysis, 0, 0);
                     rc = BigHwpNative.BigHwp_CalculateLayout(tempDoc, BaseLayoutDpi);
@@ -469,7 +469,7 @@ internal sealed class BigHwpConverter : IConverter
         // ConvertToText write inline.
         fail = null!;
         int rc = BigHwpNative.BigHwp_LoadDocument(path, out doc);
-        if (rc == -3) { fail = ServerJobResult.Fail("ENCRYPTED", "암호화/DRM 문서입니다: " + Path.GetFileName(path)); return false; }
+        if (rc == BigHwpNative.ERROR_ENCRYPTED) { fail = ServerJobResult.Fail("ENCRYPTED", "암호화/DRM 문서입니다: " + Path.GetFileName(path)); return false; }
         if (rc != 0) { fail = ServerJobResult.Fail("LOAD_FAIL", $"HWP 로드 실패 ({BigHwpNative.ErrorCodeToString(rc)}): {Path.GetFileName(path)} [{FileSignature.GetReasonTag(path)}]"); return false; }
         return true;
     }
@@ -542,7 +542,7 @@ internal sealed class BigHwpConverter : IConverter
         // nothing to the list.
         if ((BigHwpNative.EngineFeatures() & (uint)EngineFeature.LayoutStep) == 0) return 0;
         int ret = BigHwpNative.BigHwp_GetChangedPages(_cachedDoc, sinceSeq, null, 0, out var need, out var finished);
-        if (ret != 0 && ret != -13) return 0;              // -13 BufferTooSmall: 크기만 물은 결과
+        if (ret != 0 && ret != BigHwpNative.ERROR_BUFFER_TOO_SMALL) return 0;              // 크기만 물은 결과
         if (outList == null || need <= 0) return finished;  // 크기만 묻는 호출
         var buf = new int[need];
         ret = BigHwpNative.BigHwp_GetChangedPages(_cachedDoc, sinceSeq, buf, buf.Length, out var wrote, out finished);
@@ -777,7 +777,7 @@ internal sealed class BigHwpConverter : IConverter
         if (maxNative < 1) maxNative = 1;
 
         // 1.5. 긴 변을 resolution(기본 1024) 픽셀로 맞출 배율(Scale-in-Render)
-        float scale = (float)(resolution > 0 ? resolution : 1024) / maxNative;
+        float scale = (float)(resolution > 0 ? resolution : ConverterConstants.DefaultResolution) / maxNative;
         if (scale <= 0f) scale = 1f;
 
         // 2. 배율을 적용한 픽셀 크기만 계산 추출
@@ -785,7 +785,7 @@ internal sealed class BigHwpConverter : IConverter
         if (rc != (int)HwpError.BufferTooSmall && rc != 0) return rc;
         if (w < 1 || h < 1) return (int)HwpError.InvalidParam;
 
-        long requiredSize = (long)w * 4L * (long)h;
+        long requiredSize = (long)w * 4 * h;
         // For example, 25000×25000 px needs 2.5 billion bytes, which is over int.MaxValue, so
         // TooLarge is returned before allocating.
         if (requiredSize > int.MaxValue) return (int)HwpError.TooLarge;
@@ -1135,7 +1135,7 @@ internal sealed class BigHwpConverter : IConverter
             try
             {
                 int rc = BigHwpNative.BigHwp_LoadDocument(args.InputPath, out tempDoc);
-                if (rc == -3) { result = ServerJobResult.Fail("ENCRYPTED", "암호화/DRM 문서입니다: " + Path.GetFileName(args.InputPath)); return false; }
+                if (rc == BigHwpNative.ERROR_ENCRYPTED) { result = ServerJobResult.Fail("ENCRYPTED", "암호화/DRM 문서입니다: " + Path.GetFileName(args.InputPath)); return false; }
                 if (rc != 0)  { result = ServerJobResult.Fail("LOAD_FAIL", $"HWP 로드 실패 ({BigHwpNative.ErrorCodeToString(rc)}): {Path.GetFileName(args.InputPath)} [{FileSignature.GetReasonTag(args.InputPath)}]"); return false; }
 
                 rc = BigHwpNative.BigHwp_Export_ToText(tempDoc, args.OutputPath, null);

@@ -78,7 +78,7 @@ internal sealed class CadConverter : IConverter
             int budgetMs = args.TimeoutSec > 0 ? args.TimeoutSec * 1000 : ConverterConstants.ConversionTimeoutSeconds * 1000;
             int remainingMs = Math.Max(1000, (int)(budgetMs - loadMs));
             // A zero or negative resolution falls back to a 1024 px square page.
-            int resolution = args.Resolution > 0 ? args.Resolution : 1024;
+            int resolution = args.Resolution > 0 ? args.Resolution : ConverterConstants.DefaultResolution;
 
             // Only .pdf, .jpg, .jpeg and .txt are handled on this path, compared lowercased; any
             // other extension, .png included, ends in INVALID_ARG.
@@ -858,7 +858,7 @@ internal sealed class CadConverter : IConverter
         }
 
         // A zero or negative resolution falls back to 1024 px.
-        int resolution = args.Resolution > 0 ? args.Resolution : 1024;
+        int resolution = args.Resolution > 0 ? args.Resolution : ConverterConstants.DefaultResolution;
 
         var clock = new StageClock("로드");
         try

@@ -1042,7 +1042,7 @@ internal static class CadSend
         private void RenderImage(Sheet s, string outExt)
         {
             // Without a requested resolution, the long edge is 1024 px.
-            var (wPx, hPx) = PxSize(s, _args.Resolution > 0 ? _args.Resolution : 1024);
+            var (wPx, hPx) = PxSize(s, _args.Resolution > 0 ? _args.Resolution : ConverterConstants.DefaultResolution);
             Token();
             Apply(s);
             if (outExt == ".png")

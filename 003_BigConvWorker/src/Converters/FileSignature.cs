@@ -74,75 +74,73 @@ namespace BigConvWorker.Converters
                     if (read <= 0) return DetectedFormat.Empty;
                     if (read < 2) return DetectedFormat.Empty; // 1바이트 이하 파일은 매직/텍스트 판정 불능
 
-                    var span = buf;
-
                     // Order matters: the first matching signature wins. The markup and text
                     // fallbacks run only after every binary signature has failed.
-                    if (read >= 5 && span[0] == '%' && span[1] == 'P' && span[2] == 'D' && span[3] == 'F' && span[4] == '-')
+                    if (read >= 5 && buf[0] == '%' && buf[1] == 'P' && buf[2] == 'D' && buf[3] == 'F' && buf[4] == '-')
                         return DetectedFormat.Pdf;
-                    if (read >= 8 && span[0] == 0xD0 && span[1] == 0xCF && span[2] == 0x11 && span[3] == 0xE0 &&
-                        span[4] == 0xA1 && span[5] == 0xB1 && span[6] == 0x1A && span[7] == 0xE1)
+                    if (read >= 8 && buf[0] == 0xD0 && buf[1] == 0xCF && buf[2] == 0x11 && buf[3] == 0xE0 &&
+                        buf[4] == 0xA1 && buf[5] == 0xB1 && buf[6] == 0x1A && buf[7] == 0xE1)
                         return DetectedFormat.Ole2;
                     // Only the first two bytes and the third byte are tested here. The archive
                     // probe decides the actual format.
-                    if (read >= 4 && span[0] == 'P' && span[1] == 'K' &&
-                        (span[2] == 0x03 || span[2] == 0x05 || span[2] == 0x07))
+                    if (read >= 4 && buf[0] == 'P' && buf[1] == 'K' &&
+                        (buf[2] == 0x03 || buf[2] == 0x05 || buf[2] == 0x07))
                     {
                         // Rewinds the stream, which the read above advanced, before handing it to
                         // the archive reader.
                         fs.Position = 0;
                         return ProbeZipContainer(fs);
                     }
-                    if (read >= 3 && span[0] == 0xFF && span[1] == 0xD8 && span[2] == 0xFF)
+                    if (read >= 3 && buf[0] == 0xFF && buf[1] == 0xD8 && buf[2] == 0xFF)
                         return DetectedFormat.Jpeg;
-                    if (read >= 8 && span[0] == 0x89 && span[1] == 'P' && span[2] == 'N' && span[3] == 'G' &&
-                        span[4] == 0x0D && span[5] == 0x0A && span[6] == 0x1A && span[7] == 0x0A)
+                    if (read >= 8 && buf[0] == 0x89 && buf[1] == 'P' && buf[2] == 'N' && buf[3] == 'G' &&
+                        buf[4] == 0x0D && buf[5] == 0x0A && buf[6] == 0x1A && buf[7] == 0x0A)
                         return DetectedFormat.Png;
-                    if (read >= 6 && span[0] == 'G' && span[1] == 'I' && span[2] == 'F' && span[3] == '8' &&
-                        (span[4] == '7' || span[4] == '9') && span[5] == 'a')
+                    if (read >= 6 && buf[0] == 'G' && buf[1] == 'I' && buf[2] == 'F' && buf[3] == '8' &&
+                        (buf[4] == '7' || buf[4] == '9') && buf[5] == 'a')
                         return DetectedFormat.Gif;
                     // Two bytes are enough for this rule, so any file that begins with these two
                     // letters, text included, is classified as BMP.
-                    if (read >= 2 && span[0] == 'B' && span[1] == 'M')
+                    if (read >= 2 && buf[0] == 'B' && buf[1] == 'M')
                         return DetectedFormat.Bmp;
-                    if (read >= 4 && ((span[0] == 'I' && span[1] == 'I' && span[2] == 0x2A && span[3] == 0x00) ||
-                                      (span[0] == 'M' && span[1] == 'M' && span[2] == 0x00 && span[3] == 0x2A)))
+                    if (read >= 4 && ((buf[0] == 'I' && buf[1] == 'I' && buf[2] == 0x2A && buf[3] == 0x00) ||
+                                      (buf[0] == 'M' && buf[1] == 'M' && buf[2] == 0x00 && buf[3] == 0x2A)))
                         return DetectedFormat.Tiff;
                     // RTF is tested before the JSON rule because both begin with an opening brace.
-                    if (read >= 5 && span[0] == '{' && span[1] == '\\' && span[2] == 'r' && span[3] == 't' && span[4] == 'f')
+                    if (read >= 5 && buf[0] == '{' && buf[1] == '\\' && buf[2] == 'r' && buf[3] == 't' && buf[4] == 'f')
                         return DetectedFormat.Rtf;
                     // Needs at least 8 bytes and a brace followed by a double quote, tab, newline or
                     // space. A brace followed by any other byte goes on to the later checks.
-                    if (read >= 8 && span[0] == '{' && (span[1] == '"' || span[1] == '\t' || span[1] == '\n' || span[1] == ' '))
+                    if (read >= 8 && buf[0] == '{' && (buf[1] == '"' || buf[1] == '\t' || buf[1] == '\n' || buf[1] == ' '))
                         return DetectedFormat.Json;
 
                     // BOM 처리(UTF-8 / UTF-16)
                     int offset = 0;
                     // A UTF-8 BOM is skipped by moving offset past it. UTF-16 BOMs return at once
                     // because the byte comparisons below read one byte per character.
-                    if (read >= 3 && span[0] == 0xEF && span[1] == 0xBB && span[2] == 0xBF)
+                    if (read >= 3 && buf[0] == 0xEF && buf[1] == 0xBB && buf[2] == 0xBF)
                     {
                         offset = 3;
                     }
-                    else if (read >= 2 && span[0] == 0xFF && span[1] == 0xFE)
+                    else if (read >= 2 && buf[0] == 0xFF && buf[1] == 0xFE)
                     {
                         // UTF-16 LE BOM
                         return DetectedFormat.Utf16Text;
                     }
-                    else if (read >= 2 && span[0] == 0xFE && span[1] == 0xFF)
+                    else if (read >= 2 && buf[0] == 0xFE && buf[1] == 0xFF)
                     {
                         // UTF-16 BE BOM
                         return DetectedFormat.Utf16Text;
                     }
 
                     // XML / HTML sniff (대소문자 무시)
-                    if (StartsWithCI(span, read, offset, "<?xml"))
+                    if (StartsWithCI(buf, read, offset, "<?xml"))
                         return DetectedFormat.Xml;
                     // HTML is checked before the generic rule below, which classifies any content
                     // opening with '<' as XML.
-                    if (StartsWithCI(span, read, offset, "<!DOCTYPE html") || StartsWithCI(span, read, offset, "<html"))
+                    if (StartsWithCI(buf, read, offset, "<!DOCTYPE html") || StartsWithCI(buf, read, offset, "<html"))
                         return DetectedFormat.Html;
-                    if (StartsWithCI(span, read, offset, "<!--") || (offset < read && span[offset] == '<'))
+                    if (StartsWithCI(buf, read, offset, "<!--") || (offset < read && buf[offset] == '<'))
                         return DetectedFormat.Xml;
 
                     // Heuristic: 텍스트 파일 (printable ratio >= 90% and no null bytes)
@@ -152,7 +150,7 @@ namespace BigConvWorker.Converters
                     // Scanning stops at the first zero byte, which rules the content out as text.
                     for (int i = offset; i < read; i++)
                     {
-                        byte b = span[i];
+                        byte b = buf[i];
                         if (b == 0x00)
                         {
                             hasNull = true;
