@@ -599,7 +599,7 @@ internal sealed class CadConverter : IConverter
         if (layouts.Length != 1 || !string.Equals(layouts[0], "Model", StringComparison.Ordinal)) return timeoutMs;
 
         var sw = Stopwatch.StartNew();
-        var cpu0 = ProcessCpuTime();
+        var cpuBefore = ProcessCpuTime();
         var before = ExtentText(cad);
         // GetBounds runs on a pool thread so the wait can be bounded; Wait only stops waiting, the
         // task keeps running, and the worker is asked to retire before the exception is thrown.
@@ -609,7 +609,7 @@ internal sealed class CadConverter : IConverter
             if (!work.Wait(timeoutMs))
             {
                 ServerLoop.EmitStderr($"cad: 경계 계산 상한 초과 — {sw.ElapsedMilliseconds}ms 기다림"
-                    + $"(CPU {(ProcessCpuTime() - cpu0).TotalMilliseconds:F0}ms) · 상한 {timeoutMs}ms · 범위 {before}");
+                    + $"(CPU {(ProcessCpuTime() - cpuBefore).TotalMilliseconds:F0}ms) · 상한 {timeoutMs}ms · 범위 {before}");
                 ServerLoop.RequestRetire("도면 경계 계산이 상한을 넘겨 버렸다");
                 throw new OperationCanceledException("도면 경계 계산(GetBounds)이 상한을 넘겼다");
             }
@@ -624,7 +624,7 @@ internal sealed class CadConverter : IConverter
             ServerLoop.EmitStderr($"cad: 범위 다시 잡기 실패({ex.GetType().Name}: {ex.Message}) → 기존 범위");
             return Math.Max(1000, timeoutMs - (int)sw.ElapsedMilliseconds);
         }
-        ServerLoop.EmitStderr($"cad: 범위 다시 잡음 {sw.ElapsedMilliseconds}ms(CPU {(ProcessCpuTime() - cpu0).TotalMilliseconds:F0}ms)"
+        ServerLoop.EmitStderr($"cad: 범위 다시 잡음 {sw.ElapsedMilliseconds}ms(CPU {(ProcessCpuTime() - cpuBefore).TotalMilliseconds:F0}ms)"
             + $" · 상한 {timeoutMs}ms · {before} → {ExtentText(cad)}");
         // Example: a 15000 ms limit with 3200 ms spent returns 11800; the result never drops below
         // 1000.

@@ -388,7 +388,7 @@ internal static class CadSend
 
             // Checks the token before the bounds calculation, which may take a long time.
             Token();
-            var gb = Stopwatch.StartNew();
+            var boundsClock = Stopwatch.StartNew();
             // GetBounds runs on a pool thread so the wait can be capped by the remaining time; the
             // call itself receives no token, and the wait gives up after the remaining time but
             // does not stop the task.
@@ -407,7 +407,7 @@ internal static class CadSend
             // Logs, by type name, how many entities have no usable box; those entities are left
             // out of frames and trimmed sheets.
             LogUnknownBounds(boxes);
-            Log($"경계 계산 {gb.ElapsedMilliseconds}ms · 객체 {_all.Count}");
+            Log($"경계 계산 {boundsClock.ElapsedMilliseconds}ms · 객체 {_all.Count}");
             Token();
 
             // 2 도곽을 찾는다.
@@ -560,9 +560,9 @@ internal static class CadSend
                 // Title-like inserts are collected whatever their shape; FrameLike later uses them
                 // to accept rectangles with unusual ratios.
                 if (TitleName.IsMatch(name)) titleInserts.Add(b);
-                var ar0 = b.Ratio;
+                var ratio = b.Ratio;
                 // Only inserts with a long-to-short ratio between 1.25 and 1.65 can be frames.
-                if (ar0 < 1.25 || ar0 > 1.65) continue;      // 도곽 비율(A계열 1.414) 근처만
+                if (ratio < 1.25 || ratio > 1.65) continue;      // 도곽 비율(A계열 1.414) 근처만
                 if (!groups.TryGetValue(name, out var g)) groups[name] = g = new List<Box>();
                 g.Add(b);
             }
@@ -796,28 +796,28 @@ internal static class CadSend
             var known = Enumerable.Range(0, boxes.Count).Where(i => boxes[i] is not null).ToList();
             // Below 200 known entities no trimming is tried.
             if (known.Count < 200) return null;
-            var xs0 = known.Select(i => boxes[i]!.Value.CX).OrderBy(v => v).ToList();
-            var ys0 = known.Select(i => boxes[i]!.Value.CY).OrderBy(v => v).ToList();
-            // With 1000 known entities, t0 = 5 and h0 = 994, so 0.5% of centres are cut from each
+            var xs = known.Select(i => boxes[i]!.Value.CX).OrderBy(v => v).ToList();
+            var ys = known.Select(i => boxes[i]!.Value.CY).OrderBy(v => v).ToList();
+            // With 1000 known entities, lo = 5 and hi = 994, so 0.5% of centres are cut from each
             // end; X and Y are sorted separately.
-            int t0 = (int)(known.Count * 0.005);
-            int h0 = known.Count - 1 - t0;
-            var win = new Box(xs0[t0], ys0[t0], xs0[h0], ys0[h0]);
+            int lo = (int)(known.Count * 0.005);
+            int hi = known.Count - 1 - lo;
+            var win = new Box(xs[lo], ys[lo], xs[hi], ys[hi]);
             // The window grows by 5% of its longer side on every side.
             win = win.Inflate(Math.Max(win.W, win.H) * 0.05);
             var ext = Union(boxes);
 
             var keep = new List<CadEntityBase>();
-            var kb = new List<Box?>();
+            var keptBoxes = new List<Box?>();
             int dropped = 0;
             foreach (var i in known)
             {
                 // An entity stays if its box touches the window at all, so large objects reaching
                 // outside are kept.
-                if (win.Intersects(boxes[i]!.Value)) { keep.Add(_all![i]); kb.Add(boxes[i]); }
+                if (win.Intersects(boxes[i]!.Value)) { keep.Add(_all![i]); keptBoxes.Add(boxes[i]); }
                 else dropped++;
             }
-            var keepExt = Union(kb);
+            var keepExt = Union(keptBoxes);
             // Trimming applies only when something was dropped, at most 1% of known entities were
             // dropped, and the full extent is at least four times the area of what remains;
             // otherwise null.

@@ -93,7 +93,7 @@ internal sealed class PdfiumConverter : IConverter
         {
             // The resolution is the long side of a rendered page in pixels. Zero or negative
             // values fall back to 1024. Search, Toc and SelText ignore it.
-            int resolution = args.Resolution > 0 ? args.Resolution : 1024;
+            int resolution = args.Resolution > 0 ? args.Resolution : ConverterConstants.DefaultResolution;
 
             // The four cached formats return before the CloseCache below, so the cached document
             // stays open between them.
@@ -741,10 +741,10 @@ internal sealed class PdfiumConverter : IConverter
                 // is at y ≈ 1666.7, and column 0 is at x = 2500.
                 for (int ry = 0; ry < 30; ry++)
                 {
-                    double by = (ry + 0.5) / 30.0 * (double)NormScale;
+                    double by = (ry + 0.5) / 30.0 * NormScale;
                     for (int rx = 0; rx < 20; rx++)
                     {
-                        double bx = (rx + 0.5) / 20.0 * (double)NormScale;
+                        double bx = (rx + 0.5) / 20.0 * NormScale;
                         int c = CharAtDevice(page, textPage, bx, by, step);
                         if (c >= 0)
                         {

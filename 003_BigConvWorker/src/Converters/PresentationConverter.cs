@@ -75,7 +75,7 @@ internal sealed class PresentationConverter : IConverter
             // so report.PDF counts as .pdf.
             var extension = Path.GetExtension(args.OutputPath).ToLowerInvariant();
             // A zero or negative Resolution falls back to an image width of 1024 pixels.
-            int resolution = args.Resolution > 0 ? args.Resolution : 1024;
+            int resolution = args.Resolution > 0 ? args.Resolution : ConverterConstants.DefaultResolution;
             // A limit of 0 or less disables the timeout, because no ProgressChanged handler is
             // attached below.
             int timeoutSec = ConverterConstants.ConversionTimeoutSeconds;
@@ -191,7 +191,7 @@ internal sealed class PresentationConverter : IConverter
             return false;
         }
         var imageFormat = extension == ".png" ? ImageSaveFormat.Png : ImageSaveFormat.Jpeg;
-        int resolution = args.Resolution > 0 ? args.Resolution : 1024;
+        int resolution = args.Resolution > 0 ? args.Resolution : ConverterConstants.DefaultResolution;
         var wpfDispatcherShutdowner = GemBox.Document.WpfHelper.CreateDispatcherForCurrentThread();
         try
         {

@@ -51,7 +51,7 @@ internal sealed class ShellConverter : IConverter
                 catch (Exception ex) { result = ServerJobResult.Fail("IO_FAIL", "출력 디렉토리 생성 실패 (" + outDir + "): " + ex.Message); return false; }
             }
             // Used as both the width and the height of the requested thumbnail.
-            int resolution = args.Resolution > 0 ? args.Resolution : 1024;
+            int resolution = args.Resolution > 0 ? args.Resolution : ConverterConstants.DefaultResolution;
 
             if (ext is ".jpg" or ".jpeg" or ".png")
             {

@@ -46,7 +46,7 @@ internal sealed class WordConverter : IConverter
             var sw = System.Diagnostics.Stopwatch.StartNew();
             var document = Load(args.InputPath);
             var extension = Path.GetExtension(args.OutputPath).ToLowerInvariant();
-            int resolution = args.Resolution > 0 ? args.Resolution : 1024;
+            int resolution = args.Resolution > 0 ? args.Resolution : ConverterConstants.DefaultResolution;
             int timeoutSec = ConverterConstants.ConversionTimeoutSeconds;
             int pageCount = document.GetPaginator().Pages.Count;
 
@@ -123,7 +123,7 @@ internal sealed class WordConverter : IConverter
             return false;
         }
         var imageFormat = extension == ".png" ? ImageSaveFormat.Png : ImageSaveFormat.Jpeg;
-        int resolution = args.Resolution > 0 ? args.Resolution : 1024;
+        int resolution = args.Resolution > 0 ? args.Resolution : ConverterConstants.DefaultResolution;
         var wpfDispatcherShutdowner = WpfHelper.CreateDispatcherForCurrentThread();
         try
         {
