@@ -1,6 +1,6 @@
 /*
  * Stand-in for Aspose.CAD (a commercial CAD library no registry here serves): the types and
- * members that 003's CadConverter and CadSend call. Image.Load reads ASCII DXF (Dxf.cs); every other
+ * members that BigConvWorker's CadConverter and CadSend call. Image.Load reads ASCII DXF (Dxf.cs); every other
  * drawing format makes it throw. Save draws the entities with SkiaSharp (Render.cs) into PNG, JPEG
  * or PDF. License.SetLicense checks nothing and unlocks nothing.
  */

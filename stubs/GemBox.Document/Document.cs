@@ -1,6 +1,6 @@
 /*
  * Stand-in for GemBox.Document (a commercial library no registry here serves): the types and
- * members that 003's WordConverter calls, and WpfHelper, whose dispatcher does nothing here. .docx
+ * members that BigConvWorker's WordConverter calls, and WpfHelper, whose dispatcher does nothing here. .docx
  * documents are read with DocumentFormat.OpenXml (paragraphs in order, page breaks kept) and laid
  * onto A4 pages; .doc, .rtf and .odt, which no served package reads, make Load throw. Save draws
  * the pages (GemBox.StandIn.TextPages, SkiaSharp) into a PDF, or one page into a PNG or JPEG.

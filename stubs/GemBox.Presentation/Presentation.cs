@@ -1,6 +1,6 @@
 /*
  * Stand-in for GemBox.Presentation (a commercial library no registry here serves): the types and
- * members that 003's PresentationConverter calls. .pptx decks are read with DocumentFormat.OpenXml
+ * members that BigConvWorker's PresentationConverter calls. .pptx decks are read with DocumentFormat.OpenXml
  * (each shape's paragraphs, in slide order, at the shape's place); .ppt and .odp, which no served
  * package reads, make Load throw. Save draws the slides (GemBox.StandIn.TextPages, SkiaSharp) into
  * a PDF, or one slide into a PNG or JPEG. SetLicense checks nothing and unlocks nothing.

@@ -1,6 +1,6 @@
 /*
  * Stand-in for GemBox.Spreadsheet (a commercial library no registry here serves): the types and
- * members that 003's ExcelConverter calls. Workbooks are read with NPOI (.xls, .xlsx); .ods, which no
+ * members that BigConvWorker's ExcelConverter calls. Workbooks are read with NPOI (.xls, .xlsx); .ods, which no
  * served package reads, makes Load throw. Save draws each sheet's used cells, formatted by their
  * number formats, as a ruled grid on a page (GemBox.StandIn.TextPages, SkiaSharp) into a PDF with a
  * page per sheet, or one sheet into a PNG or JPEG. SetLicense checks nothing and unlocks nothing.

@@ -1,6 +1,6 @@
 /*
  * Stand-in for bfresolve, the resolver of the BigFind desktop application, which is not in this
- * project. The MCP server (008) runs it once per tool call: `bfresolve <tool> <args...> --db <index>`,
+ * project. The MCP server (BigFind.Mcp) runs it once per tool call: `bfresolve <tool> <args...> --db <index>`,
  * and prints one JSON answer with a `verdict` on standard output. This stand-in answers from a
  * plain SQLite index of its own (schema below); `bfresolve init --from <folder> --db <index>`
  * builds one from the text files of a folder. It plays the running application too, so it never

@@ -1,6 +1,6 @@
 /*
  * Stand-in for the native HWP document engine (bighwp-engine/-render/-text/-pdf.dll), a separate
- * product that is not to be had here. One small library with the entry points that 003's
+ * product that is not to be had here. One small library with the entry points that BigConvWorker's
  * BigHwpNative.cs declares, built with gcc and copied beside the worker under each of the four
  * names. It reads a document's paragraphs (.hwpx: the zip's Contents/section*.xml text runs,
  * inflated with zlib, outline headings from header.xml; .hwp: the compound file's PrvText

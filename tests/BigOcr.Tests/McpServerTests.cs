@@ -5,7 +5,7 @@ using ModelContextProtocol.Protocol;
 
 namespace BigOcr.Tests;
 
-/// <summary>Starts the built MCP server (008) over stdio against an index of files the test writes.</summary>
+/// <summary>Starts the built MCP server (BigFind.Mcp) over stdio against an index of files the test writes.</summary>
 public sealed class McpHarness : IAsyncDisposable
 {
     public static readonly string Root = FindRoot();

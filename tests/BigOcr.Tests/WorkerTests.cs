@@ -52,10 +52,10 @@ public static class HandPdf
         [("Intro", 0), ("Fruit", 1)]);
 }
 
-/// <summary>The built worker (003) started with --server, spoken to one JSON line at a time.</summary>
+/// <summary>The built worker (BigConvWorker) started with --server, spoken to one JSON line at a time.</summary>
 public sealed class WorkerProcess : IDisposable
 {
-    public static string Exe => Path.Combine(McpHarness.Root, "003_BigConvWorker", "bin", McpHarness.Config, "net10.0", "bigconv-worker");
+    public static string Exe => Path.Combine(McpHarness.Root, "BigConvWorker", "bin", McpHarness.Config, "net10.0", "bigconv-worker");
     private readonly Process _p;
 
     public WorkerProcess(int retireAfterJobs = 0)
