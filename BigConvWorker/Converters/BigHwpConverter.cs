@@ -846,7 +846,7 @@ internal sealed class BigHwpConverter : IConverter
         if (jpegCodec != null)
         {
             var encoderParams = new EncoderParameters(1);
-            encoderParams.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, (long)quality);
+            encoderParams.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, quality);
             bitmap.Save(outputPath, jpegCodec, encoderParams);
         }
         else

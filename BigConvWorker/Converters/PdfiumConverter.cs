@@ -911,7 +911,7 @@ internal sealed class PdfiumConverter : IConverter
             // method; the other JPEG outputs keep the default quality.
             using var encoderParams = new EncoderParameters(1);
             encoderParams.Param[0] = new EncoderParameter(
-                System.Drawing.Imaging.Encoder.Quality, (long)quality);
+                System.Drawing.Imaging.Encoder.Quality, quality);
             bitmap.Save(outputPath, jpegCodec, encoderParams);
         }
         else
