@@ -316,7 +316,7 @@ internal sealed class CadConverter : IConverter
             if (!(image is Aspose.CAD.FileFormats.Cad.CadImage cad))
                 return ModelOnly;
 
-            var paperNames = new System.Collections.Generic.List<string>();
+            var paperNames = new List<string>();
             // Layouts is read as a non-generic IEnumerable and each entry through reflection, so
             // entries may be layout objects or KeyValuePair wrappers.
             System.Collections.IEnumerable? layoutsEnum = cad.Layouts;
@@ -337,7 +337,7 @@ internal sealed class CadConverter : IConverter
                     // A missing or non-convertible TabOrder becomes 0, so that layout is treated
                     // like the model tab and skipped; a value too large for Int32 throws and the
                     // whole selection falls back to Model.
-                    var order = tabOrder is System.IConvertible ? System.Convert.ToInt32(tabOrder) : 0;
+                    var order = tabOrder is IConvertible ? System.Convert.ToInt32(tabOrder) : 0;
                     // TabOrder 0 인 Model 은 paperNames 에서 제외하고,
                     // BlockEntities 근거로만 "paper 실재" 를 판단한다.
                     if (!string.IsNullOrEmpty(name) && order > 0)
